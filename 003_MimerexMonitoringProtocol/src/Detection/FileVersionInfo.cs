@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Mimerex.Monitoring.Protocol.WinAPI;
+using Version = Mimerex.Monitoring.Protocol.WinAPI.Version;
 
 namespace Mimerex.Monitoring.Protocol.Detection
 {

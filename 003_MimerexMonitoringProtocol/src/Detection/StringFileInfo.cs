@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Mimerex.Monitoring.Protocol.WinAPI;
+using Version = Mimerex.Monitoring.Protocol.WinAPI.Version;
 
 namespace Mimerex.Monitoring.Protocol.Detection
 {
