@@ -7,7 +7,6 @@ using System.Diagnostics;
 using System.Net.Sockets;
 using System.Data.SqlClient;
 using System.Data;
-using Mimerex.Monitoring.Properties;
 using Mimerex.Global;
 using Mimerex.Monitoring.Resources;
 using Mimerex.Monitoring.DetailedRecords;

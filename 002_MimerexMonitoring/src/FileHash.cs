@@ -98,7 +98,7 @@ namespace Mimerex.Monitoring
             string S =s;
             if (S.Length < 1)
                 return S + ";";
-            S.Replace("\"", "\"\"");
+            S = S.Replace("\"", "\"\"");
             S = "\"" + S + "\"";
             return S + ";";
         }

@@ -7,7 +7,7 @@ using System.Data;
 using Mimerex.Monitoring;
 using Mimerex.Global;
 using Mimerex.Monitoring.DetailedRecords;
-using Mimerex.Monitoring.AgentDataProcess;
+using static Mimerex.Monitoring.AgentDataProcess;
 using System.Configuration;
 using System.Data.SqlClient;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Data.SQLite;
 using System.Data;
 using System.Data.Common;
-using Mimerex.Monitoring.Provider.DataSets;
 
 namespace Mimerex.Monitoring.DetailedRecords
 {
@@ -289,7 +288,7 @@ namespace Mimerex.Monitoring.DetailedRecords
 
         protected override DataTable CreateEmptyTable()
         {
-            return new Provider.DataSets.ActiveWindow.ActiveWindowDataTable();
+            return new AgentDataProcess.ActiveWindowDataTable();
         }
 
         /// <summary>

@@ -7,7 +7,7 @@ using System.Text;
 using Mimerex.Monitoring.Statistics;
 using Mimerex.Monitoring.Statistics.StatsTableAdapters;
 using Mimerex.Monitoring.DetailedRecords;
-using AgentDataProcess;
+using static Mimerex.Monitoring.AgentDataProcess;
 
 namespace Mimerex.Monitoring.Statistics
 {
@@ -138,7 +138,7 @@ namespace Mimerex.Monitoring.Statistics
         private void RecomputeDay(SqlConnection con, SqlTransaction tran, int? computer, int? person, DateTime day, bool useWorkTime, int[] productIds = null)
         {
             var activeWindowAdapter = new ActiveWindowDataAdapter(_isServer);
-            DataTable activeWTable = new Stats.ActiveWindowDataTable();
+            DataTable activeWTable = new AgentDataProcess.ActiveWindowDataTable();
             // The same day is passed as both bounds.
             activeWindowAdapter.FillByUserComputer(activeWTable,
                 person.HasValue ? new int[] { person.Value } : null,
