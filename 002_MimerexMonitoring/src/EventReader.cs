@@ -1225,6 +1225,7 @@ namespace Mimerex.Monitoring
                         try
                         {
                             var proc = obj as Mimerex.Monitoring.Protocol.ProcessStarted;
+                            proc.PathName = proc.PathName.Replace('\\', '/'); // the agent's Windows path: Path splits only at '/' under Mono
                             int user = CheckUser(proc.User.ToLower());
                             //Niekedy vyskoci v proc.StartTime -> invalid DateTime
                             if (proc.StartTime < new DateTime(1900, 1, 1))
@@ -1302,6 +1303,7 @@ namespace Mimerex.Monitoring
                         try
                         {
                             var procAi = obj as Mimerex.Monitoring.Protocol.ProcessStartedAllInfo;
+                            procAi.PathName = procAi.PathName.Replace('\\', '/'); // the agent's Windows path: Path splits only at '/' under Mono
 
                             int user = CheckUser(procAi.User.ToLower());
 

@@ -252,7 +252,7 @@ namespace Mimerex.Monitoring.DetailedRecords
             {
                 // The scalar arrives as a double in SQLite's date form and is converted back to a
                 // DateTime here.
-                return SQLiteConvert.ToDateTime((double)scalarString, DateTimeKind.Unspecified);
+                return SQLiteConvert.ToDateTime(Convert.ToDouble(scalarString), DateTimeKind.Unspecified);
             }
             return DateTime.MinValue;
         }
@@ -281,7 +281,7 @@ namespace Mimerex.Monitoring.DetailedRecords
             object scalarString = DonwloadAndExecuteScalar(maxDayFile, cmd, false);
             if (scalarString != DBNull.Value)
             {
-                return SQLiteConvert.ToDateTime((double)scalarString, DateTimeKind.Unspecified);
+                return SQLiteConvert.ToDateTime(Convert.ToDouble(scalarString), DateTimeKind.Unspecified);
             }
             return DateTime.MinValue;
         }
