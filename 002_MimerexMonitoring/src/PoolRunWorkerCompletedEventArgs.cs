@@ -6,8 +6,9 @@ namespace Mimerex.Monitoring
     {
         BackgroundWorker _worker;
 
+        //e.Result throws when the run failed or was cancelled
         public PoolRunWorkerCompletedEventArgs(BackgroundWorker worker, RunWorkerCompletedEventArgs e)
-            : base(e.Result, e.Error, e.Cancelled)
+            : base(e.Error == null && !e.Cancelled ? e.Result : null, e.Error, e.Cancelled)
         {
             _worker = worker;
         }
