@@ -5,6 +5,7 @@ using System.Linq;
 using Mimerex.Monitoring;
 using Mimerex.Monitoring.DetailedRecords;
 using Xunit;
+using static MonitoringTests.StandIn;
 
 namespace MonitoringTests
 {
@@ -22,17 +23,7 @@ namespace MonitoringTests
         SqlConnection Open()
         {
             StandIn.ClearDays();
-            var con = _db.Open();
-            Properties.Current.Connection = con;
-            Properties.Current.Transaction = null;
-            return con;
-        }
-
-        static void Window(AgentDataProcess.ActiveWindowDataTable t, int computer, int person, DateTime start, int minutes,
-            int? fileId = null, int? pid = null, DateTime? processStart = null, string title = "w")
-        {
-            t.Rows.Add(Guid.NewGuid(), start, start, start.AddMinutes(minutes), title, 0.0, 0.0, 0.0, 0.0, (object)fileId ?? DBNull.Value,
-                person, computer, 0.0, false, null, (object)pid ?? DBNull.Value, (object)processStart ?? DBNull.Value);
+            return _db.OpenDays();
         }
 
         static string DayFile(int computer, int person, DateTime day)

@@ -23,42 +23,23 @@ namespace MonitoringTests
             _db = db;
         }
 
-        static void AddWindow(AgentDataProcess.ActiveWindowDataTable t, DateTime start, int? pid, DateTime? processStart, int? fileId)
-        {
-            var w = t.NewActiveWindowRow();
-            w.Id = Guid.NewGuid();
-            w.WindowLocalStart = start;
-            w.UtcWindowStart = start;
-            w.WindowLocalEnd = start.AddMinutes(10);
-            w.Title = "w";
-            w.ComputerId = 1;
-            w.PersonId = 2;
-            w.PrivateMode = false;
-            if (pid.HasValue) w.ProcessPID = pid.Value;
-            if (processStart.HasValue) w.ProcessStart = processStart.Value;
-            if (fileId.HasValue) w["ProcessFileId"] = fileId.Value;
-            t.AddActiveWindowRow(w);
-        }
-
         [Fact]
         public void Main_RelinksWindowsToTheNewestProcessWithThatPid()
         {
             StandIn.ClearDays();
-            using (var con = _db.Open())
+            using (_db.OpenDays())
             {
-                Properties.Current.Connection = con;
-                Properties.Current.Transaction = null;
                 var processes = new AgentDataProcess.ProcessDataTable();
                 foreach (var p in new[] { Tuple.Create(100, 7, 6), Tuple.Create(100, 8, 7), Tuple.Create(100, 10, 8), Tuple.Create(300, -1, 9) })
                     processes.Rows.Add(Day.AddHours(p.Item2), p.Item1, 1, 2, p.Item3);
                 new ProcessDataAdapter(true).Update(processes);
 
                 var windows = new AgentDataProcess.ActiveWindowDataTable();
-                AddWindow(windows, Day.AddHours(9), 100, Day.AddHours(8), 99);      // wrong link -> 7
-                AddWindow(windows, Day.AddHours(11), null, null, 5);                // no process: kept
-                AddWindow(windows, Day.AddHours(12), 200, Day.AddHours(8.5), 7);    // no such process -> cleared
-                AddWindow(windows, Day.AddHours(13), 100, Day.AddHours(10), 8);     // already right
-                AddWindow(windows, Day.AddHours(0.5), 300, Day.AddHours(-1), null); // process of the day before -> 9
+                StandIn.Window(windows, 1, 2, Day.AddHours(9), 10, 99, 100, Day.AddHours(8));      // wrong link -> 7
+                StandIn.Window(windows, 1, 2, Day.AddHours(11), 10, 5, null, null);                // no process: kept
+                StandIn.Window(windows, 1, 2, Day.AddHours(12), 10, 7, 200, Day.AddHours(8.5));    // no such process -> cleared
+                StandIn.Window(windows, 1, 2, Day.AddHours(13), 10, 8, 100, Day.AddHours(10));     // already right
+                StandIn.Window(windows, 1, 2, Day.AddHours(0.5), 10, null, 300, Day.AddHours(-1)); // process of the day before -> 9
                 new ActiveWindowDataAdapter(true).Update(windows);
             }
             File.WriteAllText(Path.Combine(StandIn.DayFolder, "1_3_2026-03-05.s3db"), new string('x', 4096));
@@ -78,9 +59,8 @@ namespace MonitoringTests
             }
 
             var table = new AgentDataProcess.ActiveWindowDataTable();
-            using (var con = _db.Open())
+            using (_db.OpenDays())
             {
-                Properties.Current.Connection = con;
                 new ActiveWindowDataAdapter(true).FillOne(table, Path.Combine(StandIn.DayFolder, "1_2_2026-03-05.s3db"));
             }
             var links = table.OrderBy(w => w.WindowLocalStart).Select(w => w["ProcessFileId"] as int?);

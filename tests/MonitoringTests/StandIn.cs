@@ -1,6 +1,7 @@
 using System;
 using System.Data.SqlClient;
 using System.IO;
+using Mimerex.Monitoring;
 using Xunit;
 
 namespace MonitoringTests
@@ -32,6 +33,23 @@ namespace MonitoringTests
             var con = new SqlConnection(ConnectionString);
             con.Open();
             return con;
+        }
+
+        /// <summary>Opens a connection and points the day-file adapters' Properties at it.</summary>
+        public SqlConnection OpenDays()
+        {
+            var con = Open();
+            Mimerex.Monitoring.DetailedRecords.Properties.Current.Connection = con;
+            Mimerex.Monitoring.DetailedRecords.Properties.Current.Transaction = null;
+            return con;
+        }
+
+        /// <summary>Adds a window of the computer and person to t.</summary>
+        public static AgentDataProcess.ActiveWindowRow Window(AgentDataProcess.ActiveWindowDataTable t, int computer, int person, DateTime start, int minutes,
+            int? fileId = null, int? pid = null, DateTime? processStart = null, string title = "w")
+        {
+            return (AgentDataProcess.ActiveWindowRow)t.Rows.Add(Guid.NewGuid(), start, start, start.AddMinutes(minutes), title, 0.0, 0.0, 0.0, 0.0, (object)fileId ?? DBNull.Value,
+                person, computer, 0.0, false, null, (object)pid ?? DBNull.Value, (object)processStart ?? DBNull.Value);
         }
 
         /// <summary>Runs a statement with values bound to @p0, @p1, ...; returns the first value of the first row.</summary>

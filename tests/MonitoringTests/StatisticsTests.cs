@@ -39,27 +39,17 @@ namespace MonitoringTests
 
         static void Window(AgentDataProcess.ActiveWindowDataTable t, int person, DateTime start, int minutes, int? file, double cpu = 0, double idle = 0, bool priv = false, string url = null)
         {
-            var w = t.NewActiveWindowRow();
-            w.Id = Guid.NewGuid();
-            w.WindowLocalStart = w.UtcWindowStart = start;
-            w.WindowLocalEnd = start.AddMinutes(minutes);
-            w.Title = "t";
-            w.ComputerId = 1;
-            w.PersonId = person;
+            var w = StandIn.Window(t, 1, person, start, minutes, file, 100 + file, title: "t");
             w.PrivateMode = priv;
             w.AverageCPUUsage = cpu;
             w.InactivitySeconds = idle;
             if (url != null) w.Url = url;
-            if (file.HasValue) { w.ProcessPID = 100 + file.Value; w["ProcessFileId"] = file.Value; }
-            t.AddActiveWindowRow(w);
         }
 
         /// <summary>Windows of the Day and the next day in the day files, with a connection for the adapters.</summary>
         SqlConnection OpenWithWindows()
         {
-            var con = _db.Open();
-            Properties.Current.Connection = con;
-            Properties.Current.Transaction = null;
+            var con = _db.OpenDays();
             var t = new AgentDataProcess.ActiveWindowDataTable();
             Window(t, 1, Day.AddHours(9), 60, 1, 20, 600);          // product 10
             Window(t, 1, Day.AddHours(13), 30, 1, 50);              // product 10
@@ -145,10 +135,8 @@ namespace MonitoringTests
         {
             _db.Exec("UPDATE tblFile SET Monitoring = CASE WHEN intFileId = 1 THEN 0 WHEN intFileId = 2 THEN NULL ELSE 1 END");
             _db.Exec("INSERT INTO tUnassignedProcess (UniqueFileId) VALUES (3)");
-            using (var con = _db.Open())
+            using (var con = _db.OpenDays())
             {
-                Properties.Current.Connection = con;
-                Properties.Current.Transaction = null;
                 var processes = new AgentDataProcess.ProcessDataTable();
                 processes.Rows.Add(Day.AddHours(8), 101, 1, 1, 1);
                 processes.Rows.Add(Day.AddHours(9), 102, 1, 2, 2);
@@ -176,10 +164,8 @@ namespace MonitoringTests
             }
             Func<string> left = () => string.Join(",", _db.Exec("SELECT COUNT(*) FROM PrintJob"), Directory.GetFiles(StandIn.DayFolder).Length, _db.Exec("SELECT COUNT(*) FROM tPreComputedDay"));
 
-            using (var con = _db.Open())
+            using (var con = _db.OpenDays())
             {
-                Properties.Current.Connection = con;
-                Properties.Current.Transaction = null;
                 new ActiveWindowDataAdapter(true).Update(windows);
                 Maintenance.DeleteDataAllComputers(con, null, true);
                 Assert.Equal("2,2,2", left());
