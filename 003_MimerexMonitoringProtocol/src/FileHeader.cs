@@ -64,26 +64,14 @@ namespace Mimerex.Monitoring.Protocol
     }
 
     [Serializable]
-    public class FileHeader10 : MonProtocolObject
+    public class FileHeader10 : FileHeaderEx
     {
-        public string AgentVersion;
-        public int DataVersion;
-
         public FileHeader10()
         {
         }
 
-        public FileHeader10(Stream stream)
+        public FileHeader10(Stream stream) : base(stream)
         {
-            AgentVersion = LoadString(stream);
-            DataVersion = LoadInt32(stream);
-        }
-
-        public override void Save(Stream stream)
-        {
-            SaveType(stream, GetProtocolObjectType());
-            SaveString(stream, AgentVersion);
-            SaveInt32(stream, DataVersion);
         }
 
         public override ProtocolObjectType GetProtocolObjectType()
