@@ -222,21 +222,6 @@ namespace Mimerex.Monitoring
                 Columns.Add("FileId", typeof(int));
             }
 
-            public ProcessRow this[int index]
-            {
-                get { return (ProcessRow)Rows[index]; }
-            }
-
-            public ProcessRow NewProcessRow()
-            {
-                return (ProcessRow)NewRow();
-            }
-
-            public void AddProcessRow(ProcessRow row)
-            {
-                Rows.Add(row);
-            }
-
             protected override DataTable CreateInstance()
             {
                 return new ProcessDataTable();
@@ -270,18 +255,6 @@ namespace Mimerex.Monitoring
             {
                 get { return Get<int>(this, "Pid"); }
                 set { this["Pid"] = value; }
-            }
-
-            public int ComputerId
-            {
-                get { return Get<int>(this, "ComputerId"); }
-                set { this["ComputerId"] = value; }
-            }
-
-            public int PersonId
-            {
-                get { return Get<int>(this, "PersonId"); }
-                set { this["PersonId"] = value; }
             }
 
             public int FileId
