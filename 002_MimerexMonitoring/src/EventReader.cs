@@ -586,8 +586,8 @@ namespace Mimerex.Monitoring
                                     TimeSpan segment1 = awTo - monthback;
                                     TimeSpan segment2 = monthback - awFrom;
                                     int use1 = monthNum - 1 < 0 ? 12 : monthNum - 1;
-                                    AddHWTime(monthHours, segment1, use1);
-                                    AddHWTime(monthHours, segment2, monthNum);
+                                    AddHWTime(monthHours, segment1, monthNum);
+                                    AddHWTime(monthHours, segment2, use1);
                                 }
                                 else
                                 {
@@ -1169,8 +1169,8 @@ namespace Mimerex.Monitoring
                                         TimeSpan segment1 = dtTo - monthback;
                                         TimeSpan segment2 = monthback - dtFrom;
                                         int use1 = monthNum - 1 < 0 ? 12 : monthNum - 1;
-                                        AddHWTime(monthHours, segment1, use1);
-                                        AddHWTime(monthHours, segment2, monthNum);
+                                        AddHWTime(monthHours, segment1, monthNum);
+                                        AddHWTime(monthHours, segment2, use1);
                                     }
                                     else
                                     {
@@ -1633,8 +1633,8 @@ namespace Mimerex.Monitoring
                                         TimeSpan segment1 = dtTo - monthback;
                                         TimeSpan segment2 = monthback - dtFrom;
                                         int use1 = monthNum - 1 < 0 ? 12 : monthNum - 1;
-                                        AddHWTime(monthHours, segment1, use1);
-                                        AddHWTime(monthHours, segment2, monthNum);
+                                        AddHWTime(monthHours, segment1, monthNum);
+                                        AddHWTime(monthHours, segment2, use1);
                                     }
                                     else
                                     {

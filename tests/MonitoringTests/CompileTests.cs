@@ -172,6 +172,21 @@ namespace MonitoringTests
         }
 
         [Fact]
+        public void Compile_SplitsRuntimeAtStartOfMonth()
+        {
+            // Both compiles: a window from 23:00 on the month before's last day to 2:00, and private mode from 23:45 to 1:00.
+            foreach (bool usageOnly in new[] { false, true })
+            {
+                int pc = Setup();
+                Compile(pc, usageOnly, new FileHeader10 { AgentVersion = "9.1", DataVersion = 10 }, Editor(@"pc\anna", 300, Day.AddHours(-1)), Window(@"pc\anna", -1, 2, 300, -1),
+                    new PrivateMode { User = @"CORP.example.com\John", Start = Day.AddHours(-0.25), End = Day.AddHours(1) });
+
+                Assert.Equal(3.0, Convert.ToDouble(_db.Exec("SELECT RuntimeHoursMonth0 FROM tComputer WHERE iComputerId = @p0", pc)), 6);
+                Assert.Equal(1.25, Convert.ToDouble(_db.Exec("SELECT RuntimeHoursMonth12 FROM tComputer WHERE iComputerId = @p0", pc)), 6);
+            }
+        }
+
+        [Fact]
         public void Compile_ReusesAKnownFile()
         {
             int pc = Setup();
