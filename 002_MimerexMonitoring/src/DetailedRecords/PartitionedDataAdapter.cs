@@ -298,9 +298,9 @@ namespace Mimerex.Monitoring.DetailedRecords
                     rxstr = rxstr.Substring(0, rxstr.Length - 1) + ")";
                 }
                 rxstr += "_";
-                // Both ends are compared by date, so every calendar day from utcFrom through utcTo
-                // is included.
-                for (DateTime d = utcFrom; d.Date <= utcTo.Date; d = d.AddDays(1))
+                // Every calendar day from utcFrom through utcTo is included, but a midnight utcTo
+                // leaves out its own day, as in GetFilesListWithPersonComputer.
+                for (DateTime d = utcFrom; d.Date <= utcTo.Date && d.Date != utcTo; d = d.AddDays(1))
                 {
                     Regex rx = new Regex(rxstr + d.Date.ToString("yyyy-MM-dd") + Regex.Escape(".s3db") + "$");
                     fileList.AddRange(from file in files where rx.Match(file).Success select new DataFile(file));
@@ -378,7 +378,7 @@ namespace Mimerex.Monitoring.DetailedRecords
                     for (DateTime d = utcFrom; d.Date <= utcTo.Date; d = d.AddDays(1))
                     {
                         // Compares with utcTo including its time, so a midnight utcTo leaves out
-                        // its own day, unlike the scanning branch.
+                        // its own day.
                         if (d.Date == utcTo)
                             break;
                         files.Add(new DataFile(com, per, d.Date));
