@@ -106,16 +106,31 @@ namespace MonitoringTests
         }
 
         [Fact]
-        public void RecomputeDay_ProductFilter_RedoesOnlyThoseProducts()
+        public void RecomputeDay_ProductFilter_RedoesOnlyThoseProductsAndRowsWithoutProduct()
         {
             using (var con = OpenWithWindows())
             {
                 new Stat(true).RecomputeDay(con, null, 1, 1, Day, Day, null);
                 _db.Exec("UPDATE tPreComputedDay SET nPreComputedDaySecondsElapsed = 1");
-                new Stat(true).RecomputeDay(con, null, 1, 1, Day, Day, new int?[] { 20, null });
+                new Stat(true).RecomputeDay(con, null, 1, 1, Day, Day, new int?[] { 20 });
             }
 
             Assert.Equal(new[] { "03-02 1  1800 0 0 0 ", "03-02 1  600 0 0 1 example.com", "03-02 1 10 1 600 30 0 ", "03-02 1 20 1800 60 10 0 " }, Stats());
+        }
+
+        [Fact]
+        public void RecomputeDay_WindowAcrossMidnight_CountsOnlyItsPartOfTheDay()
+        {
+            using (var con = _db.OpenDays())
+            {
+                var t = new AgentDataProcess.ActiveWindowDataTable();
+                Window(t, 1, Day.AddHours(23.5), 60, 1);
+                new ActiveWindowDataAdapter(true).Update(t);
+                Assert.Equal(2, Directory.GetFiles(StandIn.DayFolder).Length);
+                new Stat(true).RecomputeDay(con, null, 1, null, Day, Day, null);
+            }
+
+            Assert.Equal(new[] { "03-02 1 10 1800 0 0 0 " }, Stats());
         }
 
         [Fact]

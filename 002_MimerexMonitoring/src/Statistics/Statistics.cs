@@ -484,7 +484,7 @@ namespace Mimerex.Monitoring.Statistics
                 {
                     if (prod != null)
                     {
-                        // Ids are ints written as literals. For {3, null, 7} the clause becomes
+                        // Ids are ints written as literals. For {3, 7} or {3, null, 7} the clause becomes
                         // "(ProductId IN (3 ,7 ) OR ProductId IS NULL )"; for {null} alone it is
                         // "( ProductId IS NULL )".
                         sb.AppendFormat("{1}{0} ", ((int)prod).ToString(), bNullProducts ? "ProductId IN (" : ",");
@@ -497,8 +497,8 @@ namespace Mimerex.Monitoring.Statistics
                 if (!bNullProducts)
                 {
                     sb.Append(")");
-                    if (bNullPresent)
-                        sb.Append(" OR ProductId IS NULL ");
+                    // Rows without a product are recomputed with any product filter, so they go too.
+                    sb.Append(" OR ProductId IS NULL ");
                 }
                 else if (bNullPresent)
                     sb.Append(" ProductId IS NULL ");
