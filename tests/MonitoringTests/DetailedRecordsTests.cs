@@ -69,6 +69,20 @@ namespace MonitoringTests
         }
 
         [Fact]
+        public void Update_GivesAWindowWithoutIdAFreshOne()
+        {
+            using (Open())
+            {
+                var adapter = new ActiveWindowDataAdapter(true);
+                Assert.Equal(1, adapter.Update(Windows(t => Window(t, 1, 2, Day.AddHours(9), 10)["Id"] = DBNull.Value)));
+
+                var read = new AgentDataProcess.ActiveWindowDataTable();
+                Assert.Equal(1, adapter.FillOne(read, DayFile(1, 2, Day)));
+                Assert.NotEqual(Guid.Empty, read.Single().Id);
+            }
+        }
+
+        [Fact]
         public void WindowsWithoutFile_AreFoundAndLinkedThroughFillOneAndUpdateOne()
         {
             using (Open())

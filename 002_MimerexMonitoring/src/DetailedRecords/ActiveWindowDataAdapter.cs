@@ -441,10 +441,11 @@ namespace Mimerex.Monitoring.DetailedRecords
                 else
                 {
                     // A new row gets a fresh Guid before it is written, because the insert stores
-                    // Id as given.
-                    if (e.Row["Id"] == null)
+                    // Id as given; its parameter is already bound from the row, so it gets the Guid too.
+                    if (e.Row["Id"] == DBNull.Value)
                     {
                         e.Row["Id"] = Guid.NewGuid();
+                        ((IDataParameter)e.Command.Parameters[SqlParameters.Id]).Value = e.Row["Id"];
                     }
                     if (e.Row.RowState != DataRowState.Unchanged)
                     {
