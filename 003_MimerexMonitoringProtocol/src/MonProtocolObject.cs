@@ -14,6 +14,15 @@ namespace Mimerex.Monitoring.Protocol
 
         public abstract ProtocolObjectType GetProtocolObjectType();
 
+        // A stream such as a network stream may hand over fewer bytes than asked: reads until count bytes or the end.
+        static int ReadAll(Stream stream, byte[] buffer, int count)
+        {
+            int total = 0, readed;
+            while (total < count && (readed = stream.Read(buffer, total, count - total)) > 0)
+                total += readed;
+            return total;
+        }
+
         public static void SaveString(Stream stream, string text)
         {
             if (text == null) text = "";
@@ -26,7 +35,7 @@ namespace Mimerex.Monitoring.Protocol
         public string LoadString(Stream stream)
         {
             byte[] buffer = new byte[4];
-            int readed = stream.Read(buffer, 0, 4);
+            int readed = ReadAll(stream, buffer, 4);
             if (readed != 4) throw new MonProtocolException(ExceptionUnexpectedEndOfStream + "Načítaný objekt: '" + this.GetType().ToString() + "'");
             int length = System.BitConverter.ToInt32(buffer, 0);
             if (length < 0) throw new MonProtocolException(ExceptionUnexpectedLengthOfString + "Načítaný objekt: '" + this.GetType().ToString() + "'");
@@ -55,7 +64,7 @@ namespace Mimerex.Monitoring.Protocol
         public System.DateTime LoadDateTime(Stream stream)
         {
             byte[] buffer = new byte[8];
-            int readed = stream.Read(buffer, 0, 8);
+            int readed = ReadAll(stream, buffer, 8);
             if (readed != 8) throw new MonProtocolException(ExceptionUnexpectedEndOfStream + "Načítaný objekt: '" + this.GetType().ToString() + "'");
             long ticks = System.BitConverter.ToInt64(buffer, 0);
             return new System.DateTime(ticks);
@@ -70,7 +79,7 @@ namespace Mimerex.Monitoring.Protocol
         public float LoadFloat(Stream stream)
         {
             byte[] buffer = new byte[4];
-            if (stream.Read(buffer, 0, 4) != 4) throw new MonProtocolException(ExceptionUnexpectedEndOfStream + "Načítaný objekt: '" + this.GetType().ToString() + "'");
+            if (ReadAll(stream, buffer, 4) != 4) throw new MonProtocolException(ExceptionUnexpectedEndOfStream + "Načítaný objekt: '" + this.GetType().ToString() + "'");
             return System.BitConverter.ToSingle(buffer, 0);
         }
 
@@ -89,14 +98,14 @@ namespace Mimerex.Monitoring.Protocol
         public int LoadInt32(Stream stream)
         {
             byte[] buffer = new byte[4];
-            if (stream.Read(buffer, 0, 4) != 4) throw new MonProtocolException(ExceptionUnexpectedEndOfStream + "Načítaný objekt: '" + this.GetType().ToString() + "'");
+            if (ReadAll(stream, buffer, 4) != 4) throw new MonProtocolException(ExceptionUnexpectedEndOfStream + "Načítaný objekt: '" + this.GetType().ToString() + "'");
             return System.BitConverter.ToInt32(buffer, 0);
         }
 
         public uint LoadUInt32(Stream stream)
         {
             byte[] buffer = new byte[4];
-            if (stream.Read(buffer, 0, 4) != 4) throw new MonProtocolException(ExceptionUnexpectedEndOfStream + "Načítaný objekt: '" + this.GetType().ToString() + "'");
+            if (ReadAll(stream, buffer, 4) != 4) throw new MonProtocolException(ExceptionUnexpectedEndOfStream + "Načítaný objekt: '" + this.GetType().ToString() + "'");
             return System.BitConverter.ToUInt32(buffer, 0);
         }
 
@@ -109,7 +118,7 @@ namespace Mimerex.Monitoring.Protocol
         public long LoadInt64(Stream stream)
         {
             byte[] buffer = new byte[8];
-            if (stream.Read(buffer, 0, 8) != 8) throw new MonProtocolException(ExceptionUnexpectedEndOfStream + "Načítaný objekt: '" + this.GetType().ToString() + "'");
+            if (ReadAll(stream, buffer, 8) != 8) throw new MonProtocolException(ExceptionUnexpectedEndOfStream + "Načítaný objekt: '" + this.GetType().ToString() + "'");
             return System.BitConverter.ToInt64(buffer, 0);
         }
 
@@ -148,7 +157,7 @@ namespace Mimerex.Monitoring.Protocol
             byte[] buffer = new byte[bufferSize];
             int readed = 0;
 
-            readed = stream.Read(buffer, 0, 8);
+            readed = ReadAll(stream, buffer, 8);
             if (readed != 8) throw new MonProtocolException(ExceptionUnexpectedEndOfStream + "Načítaný objekt: '" + this.GetType().ToString() + "'");
             long length = System.BitConverter.ToInt64(buffer, 0);
             while (length > 0)

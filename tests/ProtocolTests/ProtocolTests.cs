@@ -97,15 +97,24 @@ namespace ProtocolTests
             Assert.Null(MonProtocolReader.Read(ms));
         }
 
+        // A network stream may hand over fewer bytes than asked.
+        class OneByteAtATime : MemoryStream
+        {
+            public OneByteAtATime(byte[] bytes) : base(bytes) { }
+            public override int Read(byte[] buffer, int offset, int count) { return base.Read(buffer, offset, Math.Min(count, 1)); }
+        }
+
         [Fact]
         public void SeveralObjectsInOneStreamThenNull()
         {
             MonProtocolObject[] all = AllObjects();
             MemoryStream ms = new MemoryStream();
             foreach (MonProtocolObject o in all) o.Save(ms);
-            ms.Position = 0;
-            foreach (MonProtocolObject o in all) AssertSameFields(o, MonProtocolReader.Read(ms));
-            Assert.Null(MonProtocolReader.Read(ms));
+            foreach (Stream s in new Stream[] { new MemoryStream(ms.ToArray()), new OneByteAtATime(ms.ToArray()) })
+            {
+                foreach (MonProtocolObject o in all) AssertSameFields(o, MonProtocolReader.Read(s));
+                Assert.Null(MonProtocolReader.Read(s));
+            }
         }
 
         [Fact]

@@ -80,7 +80,7 @@ namespace Mimerex.Monitoring.Protocol.Detection
             }
 
             offset = Align32b(offset);
-            while (offset < buffer.Length)
+            while (offset < wLength)    // the buffer may go on past the structure
             {
                 int parentOffset = offset;
                 UInt16 parentWLength = ReadWord(buffer, ref offset);
