@@ -149,8 +149,8 @@ namespace Mimerex.Monitoring
                         }
                         _connected = true;
 
-                        client.ReceiveTimeout = 0;  //infinite timeout
-                        client.SendTimeout = 0;     //infinite timeout
+                        client.ReceiveTimeout = _timeout * 1000;  //timeout in seconds
+                        client.SendTimeout = _timeout * 1000;
 
                         NetworkStream stream = client.GetStream();
 
@@ -206,7 +206,6 @@ namespace Mimerex.Monitoring
                                                                           "WHERE iComputerId = @ParamComputerId", sqlConnection))
                                     {
                                         ct.Parameters.Add("@ParamComputerId", System.Data.SqlDbType.Int).Value = _computerId;
-                                        ct.ExecuteNonQuery();
 
                                         int bytesReaden = 0;
                                         long totalBytesReaden = 0;
@@ -259,6 +258,7 @@ namespace Mimerex.Monitoring
                                                 break;
                                         }
 
+                                        ct.ExecuteNonQuery();   //the transfer is recorded once all data arrived
                                         uncompressed.Seek(0, SeekOrigin.Begin);
                                         fh = MonProtocolReader.Read(uncompressed) as FileHeader;
                                     }

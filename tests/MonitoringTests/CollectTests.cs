@@ -43,10 +43,10 @@ namespace MonitoringTests
                 Directory.Delete(_folder, true);
         }
 
-        CompileComputerBackgroundWorker NewWorker()
+        CompileComputerBackgroundWorker NewWorker(int timeout = 5 * 60)
         {
             _db.Exec("INSERT INTO tComputer (sComputer) VALUES ('localhost')");
-            return new CompileComputerBackgroundWorker(Convert.ToInt32(_db.Exec("SELECT MAX(iComputerId) FROM tComputer")), _db.ConnectionString, _folder);
+            return new CompileComputerBackgroundWorker(Convert.ToInt32(_db.Exec("SELECT MAX(iComputerId) FROM tComputer")), _db.ConnectionString, _folder, timeout);
         }
 
         bool Row(int computerId, string condition)
@@ -121,9 +121,9 @@ namespace MonitoringTests
         }
 
         /// <summary>Runs the worker against an agent that answers SendData with the given reply; gives the worker's result and what it sent then.</summary>
-        object Scripted(Action<Stream> reply, out string sent)
+        RunWorkerCompletedEventArgs Scripted(Action<Stream> reply, out string sent, int timeout = 5 * 60)
         {
-            var worker = NewWorker();
+            var worker = NewWorker(timeout);
             var listener = new TcpListener(IPAddress.Loopback, 7230);
             listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
@@ -141,7 +141,7 @@ namespace MonitoringTests
                         return objects + "CloseConnection";
                     }
                 });
-                object result = Run(worker).Result;
+                var result = Run(worker);
                 sent = agent.Result;
                 return result;
             }
@@ -156,7 +156,7 @@ namespace MonitoringTests
         {
             byte[] data = File.ReadAllBytes(_dataFile);
             string sent;
-            Assert.Null(Scripted(s => { new Data(SendData.DataMode.NotCompressed, data.Length).Save(s); s.Write(data, 0, data.Length); }, out sent));
+            Assert.Null(Scripted(s => { new Data(SendData.DataMode.NotCompressed, data.Length).Save(s); s.Write(data, 0, data.Length); }, out sent).Result);
             Assert.Equal("DataCommit CloseConnection", sent);
             Assert.Equal(data, File.ReadAllBytes(Assert.Single(Directory.GetFiles(_folder))));
         }
@@ -165,8 +165,16 @@ namespace MonitoringTests
         public void UnknownReplyGivesNoFile()
         {
             string sent;
-            Assert.IsType<BackgroundWorkerNotCompleted>(Scripted(s => new DataCommit().Save(s), out sent));
+            Assert.IsType<BackgroundWorkerNotCompleted>(Scripted(s => new DataCommit().Save(s), out sent).Result);
             Assert.Equal("CloseConnection", sent);
+            Assert.False(Directory.Exists(_folder));
+        }
+
+        [Fact]
+        public void StalledAgentEndsTheWorkerAtItsTimeout()
+        {
+            string sent;
+            Assert.IsAssignableFrom<IOException>(Scripted(s => { }, out sent, 1).Error);
             Assert.False(Directory.Exists(_folder));
         }
     }
