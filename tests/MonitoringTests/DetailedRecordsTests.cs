@@ -65,6 +65,13 @@ namespace MonitoringTests
                 Assert.Equal(Day.AddHours(24.5), read.Single().WindowLocalEnd);
                 Assert.Equal(0, adapter.FillByUserComputer(read, new[] { 2 }, new[] { 1 }, Day.AddDays(5), Day.AddDays(6)));
                 Assert.Empty(read);
+
+                // Rows as read are unchanged, so nothing is written; a deleted row is left out, the others are written.
+                Assert.Equal(1, adapter.FillByUserComputer(read, new[] { 2 }, new[] { 1 }, Day.AddDays(1), Day.AddDays(1)));
+                Assert.Equal(0, adapter.Update(read));
+                read.Single().Delete();
+                Window(read, 1, 2, Day.AddHours(12), 10);
+                Assert.Equal(1, adapter.Update(read));
             }
         }
 
@@ -101,6 +108,7 @@ namespace MonitoringTests
                 Assert.Equal(Day.AddHours(8), found.Single().WindowLocalStart);
                 Assert.Equal(1, adapter.FillByFiles(found, new[] { 7, 8 }));
                 Assert.Equal(Day.AddHours(9), found.Single().WindowLocalStart);
+                Assert.Equal(0, adapter.FillByFiles(found, new int[0]));
 
                 var one = new AgentDataProcess.ActiveWindowDataTable();
                 Assert.Equal(5, adapter.FillOne(one, DayFile(1, 2, Day)));
@@ -141,8 +149,11 @@ namespace MonitoringTests
                 // Both ends inclusive: the window starting at 14:00 goes, the one of 10:00-10:10 stays.
                 Assert.Equal(1, adapter.Delete(2, 1, Day.AddHours(34.5), Day.AddHours(38)));
                 Assert.Equal(Day.AddHours(34), adapter.GetLastActiveWindowForPerson(2));
+                // A file that is not a day file is passed over.
+                string other = Path.Combine(StandIn.DayFolder, "other.s3db");
+                File.WriteAllText(other, "");
                 adapter.Delete(Day);
-                Assert.Equal(new[] { DayFile(1, 2, Day.AddDays(1)) }, Directory.GetFiles(StandIn.DayFolder));
+                Assert.Equal(new[] { DayFile(1, 2, Day.AddDays(1)), other }, Directory.GetFiles(StandIn.DayFolder).OrderBy(f => f));
             }
         }
 

@@ -89,6 +89,8 @@ namespace Mimerex.Monitoring.DetailedRecords
             {
                 table.Clear();
             }
+            if (fileIds.Length == 0)
+                return 0;
             // The ids are ints written into the SQL text, so only digits and commas end up in the
             // statement.
             string selectString = "select * from " + TableName() + " where ProcessFileId IN (";
@@ -96,9 +98,8 @@ namespace Mimerex.Monitoring.DetailedRecords
             {
                 selectString += fileId.ToString() + ",";
             }
-            // Cuts off the trailing comma, e.g. ids 3 and 7 give "IN (3,7)". With an empty array
-            // this cuts the opening bracket instead and leaves an unusable statement. Rows with an
-            // empty title are left out.
+            // Cuts off the trailing comma, e.g. ids 3 and 7 give "IN (3,7)". Rows with an empty
+            // title are left out.
             selectString = selectString.Substring(0, selectString.Length - 1) + ") and not Title=''";
             SQLiteCommand command = new SQLiteCommand(selectString);
             return this.FillFromMultiple(table, command, this.GetAllFilesList(), limit);
@@ -175,7 +176,7 @@ namespace Mimerex.Monitoring.DetailedRecords
 
         public override int Update(DataTable table)
         {
-            if (table == null || table.Rows.Count == 0)
+            if (table == null || table.GetChanges(DataRowState.Added | DataRowState.Modified) == null)
                 return 0;
 
             var count = UpdateMultiple(table, PrepareAdapter());
@@ -401,24 +402,24 @@ namespace Mimerex.Monitoring.DetailedRecords
         }
 
         /// <summary>
-        /// The day range and the owners are taken from changed rows only; Min and Max throw when
-        /// the table has no changed rows.
+        /// The day range and the owners are taken from added and modified rows only; Update calls
+        /// this only when there is one.
         /// </summary>
         int UpdateMultiple(DataTable table, SQLiteDataAdapter adapter)
         {
-            var from = table.AsEnumerable().Where(aw => aw.RowState != DataRowState.Unchanged)
+            var from = table.AsEnumerable().Where(aw => aw.RowState != DataRowState.Unchanged && aw.RowState != DataRowState.Deleted)
                 .Select(aw => aw.Field<DateTime>("WindowLocalStart")).Min();
-            var to = table.AsEnumerable().Where(aw => aw.RowState != DataRowState.Unchanged)
+            var to = table.AsEnumerable().Where(aw => aw.RowState != DataRowState.Unchanged && aw.RowState != DataRowState.Deleted)
                 .Select(aw => aw.Field<DateTime>("WindowLocalEnd")).Max();
             // The keys are grouped by PersonId but named computers, and the call below passes them
             // in this same crossed order.
             var computers =
                 (from aw in table.AsEnumerable()
-                 where aw.RowState != DataRowState.Unchanged
+                 where aw.RowState != DataRowState.Unchanged && aw.RowState != DataRowState.Deleted
                  group aw by aw.Field<int>("PersonId")).Select(personGroup => personGroup.Key).ToArray();
             var persons =
                 (from aw in table.AsEnumerable()
-                 where aw.RowState != DataRowState.Unchanged
+                 where aw.RowState != DataRowState.Unchanged && aw.RowState != DataRowState.Deleted
                  group aw by aw.Field<int>("ComputerId")).Select(computerGroup => computerGroup.Key).ToArray();
             return UpdateMultiple(table, adapter, from, to, computers, persons);
         }
@@ -457,6 +458,10 @@ namespace Mimerex.Monitoring.DetailedRecords
                         {
                             e.Row["ProcessStart"] = StripMilisecondsFractions((DateTime)e.Row["ProcessStart"]);
                         }
+                        // The parameters are already bound from the row, so they get the stripped times too.
+                        ((IDataParameter)e.Command.Parameters[SqlParameters.Start]).Value = e.Row["WindowLocalStart"];
+                        ((IDataParameter)e.Command.Parameters[SqlParameters.End]).Value = e.Row["WindowLocalEnd"];
+                        ((IDataParameter)e.Command.Parameters["@AWProcessStart"]).Value = e.Row["ProcessStart"];
                     }
                     e.Status = UpdateStatus.Continue;
                 }

@@ -43,8 +43,9 @@ namespace Mimerex.Monitoring.DetailedRecords
 
         public bool ClearBeforeFill = true;
         /// <summary>
-        /// Each file gets its own copy of every row, so the same rows are offered to every matching
-        /// file; the duplicate filter and update handler decide what each file keeps.
+        /// Each file gets its own copy of every row but deleted ones, which the adapters have no
+        /// command for, so the same rows are offered to every matching file; the duplicate filter
+        /// and update handler decide what each file keeps.
         /// </summary>
         protected int UpdateMultiple(DataTable table, SQLiteDataAdapter adapter, DateTime startDate, DateTime endDate, int[] persons, int[] computers)
         {
@@ -54,7 +55,8 @@ namespace Mimerex.Monitoring.DetailedRecords
             {
                 DataTable copy = table.Clone();
                 foreach (DataRow row in table.Rows)
-                    copy.ImportRow(row);
+                    if (row.RowState != DataRowState.Deleted)
+                        copy.ImportRow(row);
                 rows += DownloadAndUpdate(file, copy, adapter);
             }
             return rows;
@@ -312,8 +314,7 @@ namespace Mimerex.Monitoring.DetailedRecords
         }
 
         /// <summary>
-        /// Every file in the folder must match the pattern: a non-matching name gives empty groups,
-        /// and ParseExact throws.
+        /// Files whose names do not match the pattern or the filters are left out.
         /// </summary>
         protected DataFile[] GetFilesList(int[] persons, int[] computers, DateTime utcTo)
         {
@@ -344,6 +345,8 @@ namespace Mimerex.Monitoring.DetailedRecords
             foreach (string file in files)
             {
                 Match m = rx.Match(file);
+                if (!m.Success)
+                    continue;
                 DateTime day = DateTime.ParseExact(m.Groups[1].Value, "yyyy-MM-dd", CultureInfo.InvariantCulture);
                 DataFile dataFile = new DataFile(file);
                 // Inclusive: a file whose day equals utcTo.Date is returned when utcTo has no time

@@ -19,13 +19,13 @@ namespace Mimerex.Monitoring.DetailedRecords
         }
 
         /// <summary>
-        /// Writes the changed rows into the files of their computers, persons and days.
+        /// Writes the added and modified rows into the files of their computers, persons and days.
         /// </summary>
         public override int Update(DataTable table)
         {
             if (table == null)
                 return 0;
-            var changed = table.AsEnumerable().Where(p => p.RowState != DataRowState.Unchanged && p["ProcessStart"] != DBNull.Value).ToArray();
+            var changed = table.AsEnumerable().Where(p => p.RowState != DataRowState.Unchanged && p.RowState != DataRowState.Deleted && p["ProcessStart"] != DBNull.Value).ToArray();
             if (changed.Length == 0)
                 return 0;
 
