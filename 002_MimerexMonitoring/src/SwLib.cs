@@ -92,8 +92,8 @@ namespace Mimerex.Monitoring
         /// </summary>
         public void CancelAsync()
         {            
-            // Only sets a flag. The worker threads stop at their next check, so the row in
-            // progress may still be saved.
+            // Only sets a flag, which the next relink clears. The worker threads stop at their
+            // next check; a full relink then saves nothing, a relink from a file what it matched.
             CancelationPending = true;
         }
 
@@ -105,9 +105,14 @@ namespace Mimerex.Monitoring
         public Dictionary<Int64, ChangedProduct> RelinkAllToNewProduct()
         {
             // Only one relink-type operation may run on the instance at a time.
-            if (RelinkInProgress)
-                throw new RelinkInProgressException();
-            RelinkInProgress = true;
+            lock (this)
+            {
+                if (RelinkInProgress)
+                    throw new RelinkInProgressException();
+                RelinkInProgress = true;
+            }
+            // A cancel of an earlier run does not stop this one.
+            CancelationPending = false;
             bool isConnClosed = false;
             try
             {
@@ -162,9 +167,14 @@ namespace Mimerex.Monitoring
                 // Products are cleared only after every thread has finished, and then only the
                 // matched files are written back. Files with no match are left with a NULL
                 // ProductId. Files listed in tblDetFile are excluded both here and from the
-                // select.
-                ClearProducts();
-                SaveProducts();
+                // select. A cancelled run saves and reports nothing, so no file loses its product.
+                if (CancelationPending)
+                    _originalProducts.Clear();
+                else
+                {
+                    ClearProducts();
+                    SaveProducts();
+                }
                 #endregion
             }
             finally
@@ -181,8 +191,7 @@ namespace Mimerex.Monitoring
             // product differs. The indexer in the third test is reached only when the key exists,
             // because the first test has already handled a previous product with no new match. For
             // example, file 7 going from product 12 to 15 gives (12, 15), and from 12 to no match
-            // gives (12, null). Files whose product is unchanged, and files never read before a
-            // cancel, are not reported.
+            // gives (12, null). Files whose product is unchanged are not reported.
             var changes = _originalProducts
                 .Where(previous => previous.Value.HasValue && !_foundRules.ContainsKey(previous.Key) || !previous.Value.HasValue && _foundRules.ContainsKey(previous.Key) || (previous.Value.HasValue && _foundRules[previous.Key].product != previous.Value.Value))
                 .Select(previous => new { FileId = previous.Key, OriginalProduct = previous.Value, NewProduct = _foundRules.ContainsKey(previous.Key) ? (int?)_foundRules[previous.Key].product : null })
@@ -214,9 +223,13 @@ namespace Mimerex.Monitoring
         public void RelinkFromSpecificFile(int fileId, SqlConnection con, SqlTransaction tran)
         {
 
-            if (RelinkInProgress)
-                throw new RelinkInProgressException();
-            RelinkInProgress = true;
+            lock (this)
+            {
+                if (RelinkInProgress)
+                    throw new RelinkInProgressException();
+                RelinkInProgress = true;
+            }
+            CancelationPending = false;
             bool isConnClosed = false;
             try
             {
@@ -282,9 +295,12 @@ namespace Mimerex.Monitoring
         public void DeleteUnknownWithProductCoveredByRule(int ruleId, SqlConnection con, SqlTransaction tran)
         {
 
-            if (RelinkInProgress)
-                throw new RelinkInProgressException();
-            RelinkInProgress = true;
+            lock (this)
+            {
+                if (RelinkInProgress)
+                    throw new RelinkInProgressException();
+                RelinkInProgress = true;
+            }
             if (con != null)
                 Connection = con;
             Transanction = tran;
@@ -456,13 +472,11 @@ namespace Mimerex.Monitoring
 
                 return xmlDoc;
             }
-            catch
+            finally
             {
-                // Only a connection opened here is closed, and "throw;" keeps the original stack
-                // trace.
+                // Only a connection opened here is closed.
                 if (isConnClosed && _conn != null)
                     _conn.Close();
-                throw;
             }
         }
 
@@ -689,10 +703,17 @@ namespace Mimerex.Monitoring
                     else if (likePattern[i] == '[')
                     {
                         int endIndex = likePattern.IndexOf(']', i);
+                        // A bracket that is never closed stands for itself.
+                        if (endIndex < 0)
+                        {
+                            result += @"\[";
+                            continue;
+                        }
                         // The content of a LIKE set is escaped and copied inside a regex set, and
                         // the loop then resumes after the closing bracket. For example, "[ab]%"
-                        // becomes "[ab].*".
-                        result += "[" + Regex.Escape(likePattern.Substring(i + 1, endIndex - i - 1)).Replace("]", @"\]") + "]";
+                        // becomes "[ab].*", and "[^ab]" keeps its negation.
+                        string set = likePattern.Substring(i + 1, endIndex - i - 1);
+                        result += "[" + (set.StartsWith("^") ? "^" + Regex.Escape(set.Substring(1)) : Regex.Escape(set)).Replace("]", @"\]") + "]";
                         i = endIndex;
                     }
                     else if (likePattern[i] == ']')
@@ -1198,13 +1219,16 @@ namespace Mimerex.Monitoring
             if (DbVersionTime != null)
             {
                 // The genuine library is reloaded only when tblVersion holds a newer timestamp
-                // than the one loaded. A NULL timestamp empties the genuine list and leaves the
-                // loaded version unchanged.
+                // than the one loaded. A NULL timestamp empties the genuine list and forgets the
+                // loaded version, so the next timestamp loads it again.
                 if (_loadedSwLibVer == null || (DbVersionTime > _loadedSwLibVer))
                     LoadSwLibFromDB();
             }
             else
+            {
                 _swLibRules = new List<SwLibRule>();
+                _loadedSwLibVer = null;
+            }
 
             // Custom rules are reloaded on every run, whatever the genuine library version is.
             LoadCustomRules();

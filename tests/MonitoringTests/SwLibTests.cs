@@ -67,12 +67,36 @@ namespace MonitoringTests
             using (var con = _db.Open())
             {
                 SwLib.Instance.Connection = con;
+                SwLib.Instance.CancelAsync();   // a cancel before the run does not stop it
                 var changes = SwLib.Instance.RelinkAllToNewProduct();
 
                 Assert.Equal(new[] { "1:-11", "3:5-13", "4:-12", "5:7-" },
                     changes.OrderBy(c => c.Key).Select(c => c.Key + ":" + c.Value.OriginalProduct + "-" + c.Value.NewProduct));
             }
             Assert.Equal(new int?[] { 11, 10, 13, 12, null, 7 }, FileProducts());
+        }
+
+        [Fact]
+        public void RelinkAllToNewProduct_CancelledRunKeepsEveryProduct()
+        {
+            SwLib lib = SwLib.Instance;
+            bool done = false;
+            var canceller = new System.Threading.Thread(() => { while (!System.Threading.Volatile.Read(ref done)) lib.CancelAsync(); });
+            canceller.Start();
+            try
+            {
+                using (var con = _db.Open())
+                {
+                    lib.Connection = con;
+                    Assert.Empty(lib.RelinkAllToNewProduct());
+                }
+            }
+            finally
+            {
+                System.Threading.Volatile.Write(ref done, true);
+                canceller.Join();
+            }
+            Assert.Equal(Products, FileProducts());
         }
 
         [Fact]
@@ -132,9 +156,10 @@ namespace MonitoringTests
                 Tuple.Create(1003, (string)null, 1, (int?)4), Tuple.Create(1004, "__alc__", 0, (int?)5) })
                 _db.Exec("INSERT INTO tblProduct (intProductUID, txtName, txtCertifiedBy, bolValid, AppCategoryId) VALUES (@p0, 'p', @p1, @p2, @p3)", p.Item1, p.Item2, p.Item3, p.Item4);
 
-            using (var con = _db.Open())
+            using (var con = new SqlConnection(_db.ConnectionString))
             {
                 var xml = SwLib.Instance.ExportProductsCategory(con);
+                Assert.Equal(System.Data.ConnectionState.Closed, con.State);
                 Assert.Equal("1.0", ((System.Xml.XmlDeclaration)xml.FirstChild).Version);
                 Assert.Equal("1", xml.DocumentElement.GetAttribute("version"));
                 Assert.Equal("<products_category><product_category><ProductUID>1001</ProductUID><AppCategoryId>3</AppCategoryId></product_category></products_category>",
