@@ -26,6 +26,7 @@ namespace Mimerex.Monitoring
 		private object _compileLock = new object(); // monitor
         private Dictionary<string, int> _users = new Dictionary<string, int>();
         private List<Tuple<DateTime, DateTime>> _pmIntervals;
+        private SqlTransaction _tran; // the caller's transaction, for the commands before Compile begins its own
         private const int MaxUrlLength = 1024;
 
         public EventReader(Stream dataStream, int computerId, bool usage)
@@ -142,7 +143,7 @@ namespace Mimerex.Monitoring
             Dictionary<int, int> tempToReal = new Dictionary<int, int>();
             foreach (var user in _users)
             {
-                int newId = InsertUser(con, null, user.Key);
+                int newId = InsertUser(con, _tran, user.Key);
                 tempToReal[user.Value] = newId;
 
                 List<string> updates = new List<string> {
@@ -151,7 +152,7 @@ namespace Mimerex.Monitoring
                     @"UPDATE #PrintJob SET PrintedByPersonId= @PersonId, UserUpdated=1 WHERE PrintedByPersonId = @TempPersonId AND UserUpdated IS NULL"
                 };
                 foreach (string update in updates)
-                    using (SqlCommand updateCom = new SqlCommand(update, con))
+                    using (SqlCommand updateCom = new SqlCommand(update, con, _tran))
                     {
                         updateCom.Parameters.Add("@PersonId", SqlDbType.Int).Value = newId;
                         updateCom.Parameters.Add("@TempPersonId", SqlDbType.Int).Value = user.Value;
@@ -164,7 +165,7 @@ namespace Mimerex.Monitoring
                 aw.PersonId = tempToReal[aw.PersonId];
             }
 
-            using (SqlCommand command = new SqlCommand("spUpdateHdSectionRightsCache", con))
+            using (SqlCommand command = new SqlCommand("spUpdateHdSectionRightsCache", con, _tran))
             {
                 command.CommandType = CommandType.StoredProcedure;
                 command.ExecuteNonQuery();
@@ -199,6 +200,7 @@ namespace Mimerex.Monitoring
             lock (_compileLock)
             {
                 Log.LogVerbose(String.Format("Processing data from computer id '{0}'.", _computerId));
+                _tran = tran;
 
                 Monitoring.DetailedRecords.Properties.Current.Connection = con;
                 Monitoring.DetailedRecords.Properties.Current.Transaction = tran;
@@ -632,7 +634,18 @@ namespace Mimerex.Monitoring
 
                 Log.LogVerbose("update FileID in all windows");
                 var start5 = DateTime.Now;
-                UpdateFileInAllAWs(con, trans);
+                try
+                {
+                    UpdateFileInAllAWs(con, trans);
+                }
+                catch
+                {
+                    if (tran == null)
+                    {
+                        trans.Rollback();
+                    }
+                    throw;
+                }
                 Log.LogVerbose(String.Format("update FileID in all windows took {0}", DateTime.Now - start5));
 
                 //precalculate ---------------------------------------------------------------
@@ -684,6 +697,7 @@ namespace Mimerex.Monitoring
             lock (_compileLock)
             {
                 Log.LogVerbose(String.Format("Processing USAGE data from computer id '{0}'.", _computerId));
+                _tran = tran;
 
                 if (_stream.Length == 0)
                     return;
@@ -725,7 +739,7 @@ namespace Mimerex.Monitoring
                 using (SqlCommand comm = new SqlCommand(@"SELECT iPropertyValue
                         FROM tProperty
                         WHERE sProperty = 'Mon.Usage.CurrentMonthColumn'
-                    ", con))
+                    ", con, _tran))
                 {
                     monthNumber = (int)comm.ExecuteScalar();
                     //konkretny datum
@@ -1028,7 +1042,7 @@ namespace Mimerex.Monitoring
 	                    end TimeZone
                     from tPerson where iPersonId=liUserLoginPersonId) TZone
                 from #tUserLogin 
-                where SessionStartUtc IS NULL", con))
+                where SessionStartUtc IS NULL", con, _tran))
             {
                 SqlDataAdapter adapter = new SqlDataAdapter(com);
                 DataTable dt = new DataTable();
@@ -1040,7 +1054,7 @@ namespace Mimerex.Monitoring
                         update 
                             #tUserLogin set SessionStartUtc=@UtcStart
                         where
-                            dUserLoginSessionStart = @OriginalStart AND liUserLoginPersonId=@PersonId", con))
+                            dUserLoginSessionStart = @OriginalStart AND liUserLoginPersonId=@PersonId", con, _tran))
                     {
                         com2.Parameters.Add("@UtcStart", SqlDbType.DateTime).Value = TimeZoneInfo.ConvertTimeToUtc((DateTime)row["dUserLoginSessionStart"],TimeZoneInfo.FindSystemTimeZoneById(row["TZone"].ToString()));
                         com2.Parameters.Add("@OriginalStart", SqlDbType.DateTime).Value = ((DateTime)row["dUserLoginSessionStart"]);
@@ -1064,7 +1078,7 @@ namespace Mimerex.Monitoring
                     from tPerson where iPersonId=PrintedByPersonId) TZone
                 from #PrintJob 
                 where SubmittedUtc IS NULL
-                ", con))
+                ", con, _tran))
             {
                 SqlDataAdapter adapter = new SqlDataAdapter(com);
                 DataTable dt = new DataTable();
@@ -1076,7 +1090,7 @@ namespace Mimerex.Monitoring
                         update 
                             #PrintJob set SubmittedUtc=@UtcStart
                         where
-                            Submitted = @OriginalStart AND PrintedByPersonId=@PersonId", con))
+                            Submitted = @OriginalStart AND PrintedByPersonId=@PersonId", con, _tran))
                     {
                         com2.Parameters.Add("@UtcStart", SqlDbType.DateTime).Value = TimeZoneInfo.ConvertTimeToUtc((DateTime)row["Submitted"], TimeZoneInfo.FindSystemTimeZoneById(row["TZone"].ToString()));
                         com2.Parameters.Add("@OriginalStart", SqlDbType.DateTime).Value = ((DateTime)row["Submitted"]);
@@ -1096,7 +1110,7 @@ namespace Mimerex.Monitoring
 		                then (select sPropertyValue from tProperty where sProperty='DefaultTimeZone') 
 		                else TimeZone
 	                end TimeZone
-                from tPerson where iPersonId=@id", con))
+                from tPerson where iPersonId=@id", con, _tran))
             {
                 com.Parameters.Add("id", SqlDbType.Int).Value = userId;
                 object result = com.ExecuteScalar();
@@ -1144,11 +1158,15 @@ namespace Mimerex.Monitoring
                         {
                             var win = obj as Mimerex.Monitoring.Protocol.ActiveWindow;
                             int personId = CheckUser((win.User).ToLower());
-                            if (win.StartTime == DateTime.MinValue)
+                            // A window without a user has no person to be stored for.
+                            if (win.StartTime == DateTime.MinValue || personId == -1 && !_usageOnly)
                                 break;
 
                             if (_usageOnly)
                             {
+                                if (win.EndTime.Ticks == 0)
+                                    break;
+
                                 DateTime monthback = monthSince;
                                 int monthNum = monthNumber;
                                 while (win.EndTime < monthback)
@@ -1234,7 +1252,7 @@ namespace Mimerex.Monitoring
                             int fileId = 0;
                             using (SqlCommand hashCommand = new SqlCommand(
 @"INSERT INTO #tblFile(txtName, txtExt) VALUES (@ParamName, @ParamExt)
-                                                        SET @id = SCOPE_IDENTITY()", con))
+                                                        SET @id = SCOPE_IDENTITY()", con, _tran))
                             {
                                 hashCommand.Parameters.Add("@ParamName", SqlDbType.NVarChar, 255).Value = Path.GetFileNameWithoutExtension(proc.PathName).ToLower();
                                 hashCommand.Parameters.Add("@ParamExt", SqlDbType.NVarChar, 255).Value = Path.GetExtension(proc.PathName).Length > 2 ? Path.GetExtension(proc.PathName).Substring(1) : Path.GetExtension(proc.PathName);
@@ -1261,7 +1279,7 @@ namespace Mimerex.Monitoring
                                     @ParamProcessPid, 
                                     @ParamProcessName, 
                                     @ParamProcessPersonId,
-                                    @ParamProcessFileId)", con))
+                                    @ParamProcessFileId)", con, _tran))
                             {
                                 processCommand.Parameters.Add("@ParamProcessFileId", SqlDbType.Int).Value = fileId;
                                 processCommand.Parameters.Add("@ParamProcessFrom", SqlDbType.DateTime).Value = proc.StartTime;
@@ -1282,7 +1300,7 @@ namespace Mimerex.Monitoring
 
                             using (SqlCommand filesCommand = new SqlCommand(
                                 @"INSERT INTO #tblFileStringInfo(txtFileVersion,txtCompanyName,txtOriginalFilename,txtProductName,txtProductVersion, lintFileId) VALUES
-                                (@ParamProcessFileVersion, @ParamProcessCompanyName, @ParamProcessOriginalFileName, @ParamProcessProductName, @ParamProcessProductVersion, @ParamFileId)", con))
+                                (@ParamProcessFileVersion, @ParamProcessCompanyName, @ParamProcessOriginalFileName, @ParamProcessProductName, @ParamProcessProductVersion, @ParamFileId)", con, _tran))
                             {
                                 filesCommand.Parameters.Add("@ParamProcessProductName", SqlDbType.NVarChar, 255).Value = Db.ObjectOrDBNull(proc.ProductName);
                                 filesCommand.Parameters.Add("@ParamProcessProductVersion", SqlDbType.NVarChar, 255).Value = Db.ObjectOrDBNull(proc.ProductVersion);
@@ -1317,7 +1335,7 @@ namespace Mimerex.Monitoring
 
                             using (SqlCommand processCommand = new SqlCommand(
 @"INSERT INTO #tblFile(txtName, txtExt) VALUES (@ParamName, @ParamExt)
-                                    SET @id = SCOPE_IDENTITY()", con))
+                                    SET @id = SCOPE_IDENTITY()", con, _tran))
                             {
                                 if (Path.GetExtension(procAi.PathName).Length < 1)
                                 {
@@ -1359,7 +1377,7 @@ namespace Mimerex.Monitoring
                                             @ParamProcessPid, 
                                             @ParamProcessName, 
                                             @ParamProcessPersonId,
-                                            @ParamProcessFileId)", con))
+                                            @ParamProcessFileId)", con, _tran))
                                 {
 
                                     processCommand.Parameters.Add("@ParamProcessFileId", SqlDbType.Int).Value = fileId;
@@ -1407,7 +1425,7 @@ namespace Mimerex.Monitoring
 	                                        @ParamFileSubtype,
 	                                        @ParamFileDateMS,
 	                                        @ParamFileDateLS
-                                        )", con))
+                                        )", con, _tran))
                                     {
                                         versionInfoCommand.Parameters.Add("@ParamFileId", SqlDbType.Int).Value = fileId;
                                         versionInfoCommand.Parameters.Add("@ParamFileVersionMS", SqlDbType.Int).Value = (int)procAi.VersionInfo.FileVersionMS;
@@ -1476,7 +1494,7 @@ namespace Mimerex.Monitoring
                                                 @ParamProcessProductName, 
                                                 @ParamProcessProductVersion, 
                                                 @ParamFileId
-                                            )", con))
+                                            )", con, _tran))
                                             {
                                                 filesCommand.Parameters.Add("@ParamProcessProductName", SqlDbType.NVarChar, 255).Value = Db.ObjectOrDBNull(si.ProductName);
                                                 filesCommand.Parameters.Add("@ParamProcessProductVersion", SqlDbType.NVarChar, 255).Value = Db.ObjectOrDBNull(si.ProductVersion);
@@ -1501,7 +1519,7 @@ namespace Mimerex.Monitoring
                                 }
 
                                 using (SqlCommand hashCommand = new SqlCommand(
-@"UPDATE #tblFile SET CsvSig = @csvSig, Hash = @hash WHERE intFileId = @id", con))
+@"UPDATE #tblFile SET CsvSig = @csvSig, Hash = @hash WHERE intFileId = @id", con, _tran))
                                 {
                                     string csvSig = ih.GetCsvSig();
 
@@ -1542,7 +1560,7 @@ namespace Mimerex.Monitoring
                                             @ParamProcessExitCode,
                                             @ParamProcessId,
                                             @ParamProcessFrom,
-                                            @ParamProcessComputerId)", con))
+                                            @ParamProcessComputerId)", con, _tran))
                             {
                                 c.Parameters.Add("@ParamProcessTo", SqlDbType.DateTime).Value = procTerm.ExitTime;
                                 c.Parameters.Add("@ParamProcessExitCode", SqlDbType.Int).Value = procTerm.ExitCode;
@@ -1566,6 +1584,8 @@ namespace Mimerex.Monitoring
                             {
                                 var login = obj as Mimerex.Monitoring.Protocol.UserLogin;
                                 int user = CheckUser((login.Name).ToLower());
+                                if (user == -1)
+                                    break;
 
                                 using (SqlCommand c = new SqlCommand(
 @"INSERT INTO #tUserLogin(
@@ -1579,7 +1599,7 @@ namespace Mimerex.Monitoring
                                                 @ParamUserLoginSessionStop, 
                                                 @ParamUserLoginPersonId, 
                                                 @ParamUserLoginComputerId,
-                                                @SessionStartUtc)", con))
+                                                @SessionStartUtc)", con, _tran))
                                 {
                                     c.Parameters.Add("@ParamUserLoginSessionStart", SqlDbType.DateTime).Value = login.SessionStart;
                                     c.Parameters.Add("@ParamUserLoginSessionStop", SqlDbType.DateTime).Value = login.SessionStop;
@@ -1606,7 +1626,7 @@ namespace Mimerex.Monitoring
                         {
                             var privMode = obj as Mimerex.Monitoring.Protocol.PrivateMode;
                             int privateUser = CheckUser(privMode.User.ToLower());
-                            if (privMode.Start == DateTime.MinValue)
+                            if (privMode.Start == DateTime.MinValue || privateUser == -1 && !_usageOnly)
                                 break;
                             DateTime dtFrom = privMode.Start.ToUniversalTime();
                             DateTime dtTo = privMode.End.ToUniversalTime();
@@ -1684,6 +1704,8 @@ namespace Mimerex.Monitoring
                             {
                                 var print = obj as Mimerex.Monitoring.Protocol.PrintJob;
                                 int printUser = CheckUser(print.User.ToLower());
+                                if (printUser == -1)
+                                    break;
                                 using (SqlCommand c = new SqlCommand(
     @"
                                             INSERT INTO #PrintJob(
@@ -1706,7 +1728,7 @@ namespace Mimerex.Monitoring
                                                 @PrinterModel,
 	                                            @PaperType,
                                                 @SubmittedUtc)
-                                        ", con))
+                                        ", con, _tran))
                                 {
                                     c.Parameters.Add("@Name", SqlDbType.NVarChar, 100).Value = print.Name;
                                     c.Parameters.Add("@Pages", SqlDbType.Int).Value = print.Pages;
@@ -1868,7 +1890,7 @@ namespace Mimerex.Monitoring
             }
             foreach (string create in tables)
             {
-                using (SqlCommand c = new SqlCommand(create, con))
+                using (SqlCommand c = new SqlCommand(create, con, _tran))
                 {
                     c.ExecuteNonQuery();
                 }
@@ -1961,7 +1983,7 @@ namespace Mimerex.Monitoring
 
             foreach (string create in tables)
             {
-                using (SqlCommand c = new SqlCommand(create, con))
+                using (SqlCommand c = new SqlCommand(create, con, _tran))
                 {
                     c.CommandTimeout = 300;
                     c.ExecuteNonQuery();

@@ -16,6 +16,7 @@ namespace MonitoringTests
     {
         readonly StandIn _db;
         readonly System.Data.SqlClient.SqlConnection _con;
+        bool _callersTransaction;
         // The first day of the month that Mon.Usage.CurrentMonthSince starts: everything counts in month column 0.
         static readonly DateTime Day = new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1);
 
@@ -53,14 +54,16 @@ namespace MonitoringTests
             try
             {
                 using (var con = _db.Open())
+                using (var tran = _callersTransaction ? con.BeginTransaction() : null)
                 using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose))
                 {
                     Properties.Current.Connection = con;
                     MonProtocolObject read = MonProtocolReader.Read(stream);
                     if (usageOnly)
-                        new EventReader(stream, computerId, true).CompileUsageOnly(con, null, 300, 1800, read);
+                        new EventReader(stream, computerId, true).CompileUsageOnly(con, tran, 300, 1800, read);
                     else
-                        new EventReader(stream, computerId, false).Compile(con, read);
+                        new EventReader(stream, computerId, false).Compile(con, tran, read);
+                    tran?.Commit();
                 }
             }
             finally
@@ -184,6 +187,48 @@ namespace MonitoringTests
                 Assert.Equal(3.0, Convert.ToDouble(_db.Exec("SELECT RuntimeHoursMonth0 FROM tComputer WHERE iComputerId = @p0", pc)), 6);
                 Assert.Equal(1.25, Convert.ToDouble(_db.Exec("SELECT RuntimeHoursMonth12 FROM tComputer WHERE iComputerId = @p0", pc)), 6);
             }
+        }
+
+        [Fact]
+        public void Compile_RunsInTheCallersTransaction()
+        {
+            int pc = Setup();
+            _callersTransaction = true;
+            Compile(pc, false, new FileHeader10 { AgentVersion = "9.1", DataVersion = 10 }, Editor(@"pc\anna", 300, Day.AddHours(11)), Window(@"pc\anna", 11, 11.5, 300, 11));
+            Compile(pc, true, new FileHeader10 { AgentVersion = "9.1", DataVersion = 10 }, Window(@"pc\anna", 12, 12.5, 300, 11));
+
+            Assert.Equal(1.0, Convert.ToDouble(_db.Exec("SELECT RuntimeHoursMonth0 FROM tComputer WHERE iComputerId = @p0", pc)), 6);
+            var windows = new AgentDataProcess.ActiveWindowDataTable();
+            new ActiveWindowDataAdapter(true).FillByUserComputer(windows, new[] { Convert.ToInt32(_db.Exec(@"SELECT iPersonId FROM tPerson WHERE sPersonLogin = 'pc\anna'")) }, new[] { pc }, Day, Day);
+            Assert.Equal(_db.Exec("SELECT MAX(intFileId) FROM tblFile WHERE txtName = 'Editor'"), windows.Single()["ProcessFileId"]);
+        }
+
+        [Fact]
+        public void Compile_PassesOverRecordsWithoutUser_AndUsageOverOpenWindows()
+        {
+            int pc = Setup();
+            Compile(pc, false, new FileHeader10 { AgentVersion = "9.1", DataVersion = 10 }, Window(@"pc\anna", 11, 11.5, 300, 11), Window("", 12, 13, 301, 11),
+                new PrivateMode { User = "", Start = Day.AddHours(13), End = Day.AddHours(14) },
+                new UserLogin { Name = "", SessionStart = Day.AddHours(8), SessionStop = Day.AddHours(9) },
+                new PrintJob { User = "", Name = "a", Printer = "HP1", PrinterModel = "LaserJet", Pages = 1, Submitted = Day.AddHours(8.5) });
+
+            Assert.Equal(0.5, Convert.ToDouble(_db.Exec("SELECT RuntimeHoursMonth0 FROM tComputer WHERE iComputerId = @p0", pc)), 6);
+            Assert.Equal(0, Count("tUserLogin WHERE liUserLoginComputerId = @p0", pc) + Count("PrintJob WHERE PrintedOnComputerId = @p0", pc));
+            Assert.Single(Directory.GetFiles(StandIn.DayFolder));
+
+            // A window still open when the agent sent it adds no usage, whenever the current month column started.
+            const string since = "UPDATE tProperty SET dPropertyValue = @p0 WHERE sProperty = 'Mon.Usage.CurrentMonthSince'";
+            _db.Exec(since, Day.AddHours(1));
+            try
+            {
+                Compile(pc, true, new FileHeader10 { AgentVersion = "9.1", DataVersion = 10 }, Window(@"pc\anna", 14, 14.5, 300, 11),
+                    new ActiveWindow { User = @"pc\anna", Title = "open", StartTime = Day.AddHours(15), ProcessStartTime = Day.AddHours(11), ProcessId = 300 });
+            }
+            finally
+            {
+                _db.Exec(since, Day);
+            }
+            Assert.Equal(1.0, Convert.ToDouble(_db.Exec("SELECT RuntimeHoursMonth0 FROM tComputer WHERE iComputerId = @p0", pc)), 6);
         }
 
         [Fact]
