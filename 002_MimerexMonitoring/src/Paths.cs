@@ -32,14 +32,15 @@ namespace Mimerex.Monitoring
                  throw new DirectoryNotFoundException(string.Format(Localization.NoFolder, folderPath));
 
             // CreateNew throws if the name exists, so the loop retries with a fresh GUID. Any
-            // IOException repeats the loop.
+            // other IOException goes to the caller.
             while (true)
             {
+                string path = Path.Combine(folderPath, filenamePrefix + Guid.NewGuid().ToString() + filenameSuffix);
                 try
                 {
-                    return new FileStream(Path.Combine(folderPath, filenamePrefix + Guid.NewGuid().ToString() + filenameSuffix), FileMode.CreateNew);
+                    return new FileStream(path, FileMode.CreateNew);
                 }
-                catch (IOException) { }
+                catch (IOException) when (File.Exists(path)) { }
             }
 
         }

@@ -186,6 +186,11 @@ namespace MonitoringTests
             var ex = Assert.Throws<DirectoryNotFoundException>(() => Paths.CreateUniqueFileStream(folder, "p", ".dat"));
             Assert.Equal(string.Format(LibraryRules.Resources.GetString("NoFolder"), folder), ex.Message);
             Assert.Contains(folder, ex.Message);
+
+            // A name the file system refuses throws instead of being tried again and again.
+            var create = System.Threading.Tasks.Task.Run(() => Paths.CreateUniqueFileStream(Path.GetDirectoryName(folder), new string('p', 300), ".dat"));
+            Assert.True(((IAsyncResult)create).AsyncWaitHandle.WaitOne(10000));
+            Assert.IsAssignableFrom<IOException>(create.Exception.InnerException);
         }
     }
 
