@@ -176,7 +176,7 @@ namespace Mimerex.Monitoring.DetailedRecords
 
         public override int Update(DataTable table)
         {
-            if (table == null || table.GetChanges(DataRowState.Added | DataRowState.Modified) == null)
+            if (table == null || !table.AsEnumerable().Any(aw => aw.RowState == DataRowState.Added || aw.RowState == DataRowState.Modified))
                 return 0;
 
             var count = UpdateMultiple(table, PrepareAdapter());
