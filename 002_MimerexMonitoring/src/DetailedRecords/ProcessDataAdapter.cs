@@ -125,6 +125,9 @@ namespace Mimerex.Monitoring.DetailedRecords
                     if (e.Row.RowState != DataRowState.Unchanged)
                     {
                         e.Row["ProcessStart"] = StripMilisecondsFractions((DateTime)e.Row["ProcessStart"]);
+                        // The insert's parameters are already bound from the row (an update finds the row by its original start).
+                        if (e.StatementType == StatementType.Insert)
+                            ((IDataParameter)e.Command.Parameters["@PStart"]).Value = e.Row["ProcessStart"];
                     }
                     e.Status = UpdateStatus.Continue;
                 }
