@@ -1,5 +1,5 @@
 /* Stands in for Windows' version.dll under Mono on Linux: built as libversion.so by
-   003_MimerexMonitoringProtocol's build, which maps "version.dll" to it (MimerexMonitoringProtocol.dll.config).
+   MimerexMonitoringProtocol's build, which maps "version.dll" to it (MimerexMonitoringProtocol.dll.config).
    GetFileVersionInfoSize and GetFileVersionInfo hand over the RT_VERSION resource of a PE file (32 or 64 bit);
    VerQueryValue answers a block path such as "\" (VS_FIXEDFILEINFO) or "\StringFileInfo\040904B0\ProductName"
    (text as UTF-8, what Mono's ANSI marshalling reads), from a per-thread copy valid until the thread's next call. */
