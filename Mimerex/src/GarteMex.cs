@@ -8,7 +8,7 @@ namespace Mimerex {
 
         public static bool CheckDbVersion(System.Data.SqlClient.SqlConnection con, out string errMsg)
         {
-            string isNewDatabase="";
+            string dbVersion="";
 
             using (SqlCommand cmd = new SqlCommand("SELECT * FROM tDb", con))
             {
@@ -26,20 +26,20 @@ namespace Mimerex {
                     // string compared below.
                     if (iDbVersion == 100)
                     {
-                        isNewDatabase = reader["Version"].ToString();
+                        dbVersion = reader["Version"].ToString();
                     }
                     else
                     {
-                        isNewDatabase = String.Format("{0}", iDbVersion);
+                        dbVersion = String.Format("{0}", iDbVersion);
                     }
                 }
             }
 
             // Ordinal, case-sensitive comparison.
-            if (isNewDatabase != CurrentGarteMex)
+            if (dbVersion != CurrentGarteMex)
             {
                 errMsg = String.Format("Error: Database is version {0}, program requires version {1}",
-                    isNewDatabase, CurrentGarteMex);
+                    dbVersion, CurrentGarteMex);
 
                 return false;
             }

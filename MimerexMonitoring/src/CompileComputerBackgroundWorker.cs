@@ -128,11 +128,11 @@ namespace Mimerex.Monitoring
             {
                 sqlConnection.Open();
 
-                SqlCommand onlyReadCommand = new SqlCommand("UPDATE tComputer\r\n" +
-                                                            "                            SET dComputerMonitoringAgentLastDataTransitionTry = GETUTCDATE()\r\n" +
-                                                            "                            WHERE iComputerId = @ParamComputerId", sqlConnection);
-                onlyReadCommand.Parameters.Add("@ParamComputerId", System.Data.SqlDbType.Int).Value = _computerId;
-                onlyReadCommand.ExecuteNonQuery();
+                SqlCommand transitionTryCommand = new SqlCommand("UPDATE tComputer\r\n" +
+                                                                 "                            SET dComputerMonitoringAgentLastDataTransitionTry = GETUTCDATE()\r\n" +
+                                                                 "                            WHERE iComputerId = @ParamComputerId", sqlConnection);
+                transitionTryCommand.Parameters.Add("@ParamComputerId", System.Data.SqlDbType.Int).Value = _computerId;
+                transitionTryCommand.ExecuteNonQuery();
 
                 try
                 {

@@ -60,13 +60,13 @@ namespace RepairDetailedRecords
                     // division, e.g. 3 of 8 files gives 37.50%.
                     double numberOfFiles = files.Length;
 
-                    int fallThroughNumber;
+                    int fileChangesNumber;
                     foreach (FileInfo file in files)
                     {
                         Log.LogVerbose("Repairing file: " + file.Name + ".", Log.EventId.RepairFile);
                         // Reset per file so a failed file reports no repair and adds nothing to
                         // the change total.
-                        fallThroughNumber = 0;
+                        fileChangesNumber = 0;
                         try
                         {
                             ActiveWindowDataTable table = new ActiveWindowDataTable();
@@ -80,17 +80,17 @@ namespace RepairDetailedRecords
                             // Rows are relinked in memory first; UpdateOne then writes them back
                             // and returns the number of changed rows.
                             UpdateFileInAW(table);
-                            fallThroughNumber = adapter.UpdateOne(table, file.FullName);
-                            changesNumber += fallThroughNumber;
+                            fileChangesNumber = adapter.UpdateOne(table, file.FullName);
+                            changesNumber += fileChangesNumber;
                         }
                         catch (Exception ex)
                         {
                             errors++;
                             Log.LogError(String.Format("Error in file " + file.Name + ": {0}", StringLib.ExplodeException(ex)));
                         }
-                        if (fallThroughNumber > 0)
+                        if (fileChangesNumber > 0)
                         {
-                            Log.LogVerbose("File " + file.Name + " was repaired. " + fallThroughNumber + " changes.", Log.EventId.FileRepaired);
+                            Log.LogVerbose("File " + file.Name + " was repaired. " + fileChangesNumber + " changes.", Log.EventId.FileRepaired);
                         }
                         fileNumber++;
                         // The leading carriage return rewrites the same console line, so progress

@@ -100,12 +100,11 @@ namespace Mimerex.Monitoring.DetailedRecords
         }
 
         /// <summary>
-        /// In this loop doskip = true means the file is kept. Each filter left null accepts
-        /// everything, and both day bounds are inclusive.
+        /// Each filter left null accepts everything, and both day bounds are inclusive.
         /// </summary>
         public bool MoveNext()
         {
-            var doskip = false;
+            var keep = false;
             do
             {
                 this._currentIdx++;
@@ -113,17 +112,17 @@ namespace Mimerex.Monitoring.DetailedRecords
                 {
                     return false;
                 }
-                doskip = true;
+                keep = true;
                 var file = this._files[this._currentIdx];
                 if(this._fromDay.HasValue && file.Day < this._fromDay.Value)
-                    doskip = false;
+                    keep = false;
                 else if (this._toDay.HasValue && file.Day > this._toDay.Value)
-                    doskip = false;
+                    keep = false;
                 else if (this._computer.HasValue && file.Computer != this._computer.Value)
-                    doskip = false;
+                    keep = false;
                 else if (this._person.HasValue && file.Person != this._person.Value)
-                    doskip = false;
-            }while(!doskip);
+                    keep = false;
+            }while(!keep);
             // Drops the previous table so the next read of Current loads the new file.
             this._current = null;
             return true;

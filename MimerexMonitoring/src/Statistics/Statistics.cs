@@ -113,17 +113,17 @@ namespace Mimerex.Monitoring.Statistics
             // Order matters here. Every file not listed in tUnassignedProcess is cleared first,
             // then the loop sets Monitoring back to 1 for files of known processes, so those end
             // at 1 even if this statement cleared them.
-            using (var cmd1 = new SqlCommand("UPDATE tblFile SET Monitoring = 0 WHERE intFileId NOT IN (SELECT UniqueFileId FROM tUnassignedProcess)", con, tran))
+            using (var clearCommand = new SqlCommand("UPDATE tblFile SET Monitoring = 0 WHERE intFileId NOT IN (SELECT UniqueFileId FROM tUnassignedProcess)", con, tran))
             {
-                cmd1.ExecuteNonQuery();
+                clearCommand.ExecuteNonQuery();
             }
 
             foreach (var fileId in fileIdOfProcess)
             {
-                using (var cmd2 = new SqlCommand("UPDATE tblFile SET Monitoring = 1 WHERE intFileId = @fileId", con, tran))
+                using (var setCommand = new SqlCommand("UPDATE tblFile SET Monitoring = 1 WHERE intFileId = @fileId", con, tran))
                 {
-                    cmd2.Parameters.Add("@fileId", SqlDbType.Int).Value = fileId;
-                    cmd2.ExecuteNonQuery();
+                    setCommand.Parameters.Add("@fileId", SqlDbType.Int).Value = fileId;
+                    setCommand.ExecuteNonQuery();
                 }
             }
         }
@@ -444,7 +444,7 @@ namespace Mimerex.Monitoring.Statistics
             string sCmd = "delete from tPreComputedDay";
             // This stays true until a condition has been written, so the next condition gets no
             // leading AND. It is cleared after each condition.
-            bool bAndAdded = true;
+            bool bNoCondition = true;
 
             StringBuilder sb = new StringBuilder(" where ");
 
@@ -454,7 +454,7 @@ namespace Mimerex.Monitoring.Statistics
             if (from != null)
             {
                 fromLocal = from.Value.Date;
-                sb.Append("(dPreComputedDay >= @from) "); bAndAdded = false;
+                sb.Append("(dPreComputedDay >= @from) "); bNoCondition = false;
             }
 
             if (to != null)
@@ -462,24 +462,24 @@ namespace Mimerex.Monitoring.Statistics
                 // The upper bound is exclusive at the next midnight, so the whole day of to is
                 // included.
                 toLocal = to.Value.Date.AddDays(1);
-                sb.AppendFormat("{0} (dPreComputedDay < @to) ", bAndAdded ? "" : "AND"); bAndAdded = false;
+                sb.AppendFormat("{0} (dPreComputedDay < @to) ", bNoCondition ? "" : "AND"); bNoCondition = false;
             }
 
             if (computerId != null)
             {
-                sb.AppendFormat("{0} (liPreComputedDayComputerId = @computer) ", bAndAdded ? "" : "AND"); bAndAdded = false;
+                sb.AppendFormat("{0} (liPreComputedDayComputerId = @computer) ", bNoCondition ? "" : "AND"); bNoCondition = false;
             }
 
             if (personId != null)
             {
-                sb.AppendFormat("{0} (liPreComputedDayPersonId = @person) ", bAndAdded ? "" : "AND"); bAndAdded = false;
+                sb.AppendFormat("{0} (liPreComputedDayPersonId = @person) ", bNoCondition ? "" : "AND"); bNoCondition = false;
             }
 
             var bNullProducts = true;
             if (products != null && products.Count() > 0)
             {
                 var bNullPresent = false;
-                sb.AppendFormat("{0} (", bAndAdded ? "" : "AND");
+                sb.AppendFormat("{0} (", bNoCondition ? "" : "AND");
                 foreach (var prod in products)
                 {
                     if (prod != null)
@@ -512,7 +512,7 @@ namespace Mimerex.Monitoring.Statistics
             using (var command = new SqlCommand(sCmd, con, tran))
             {
                 // With no filter at all, the statement deletes every row of tPreComputedDay.
-                if (!bAndAdded || !bNullProducts)
+                if (!bNoCondition || !bNullProducts)
                 {
                     command.CommandText = command.CommandText + sb.ToString();
 
