@@ -248,12 +248,12 @@ namespace Mimerex.Monitoring.DetailedRecords
             if (maxDayFile == null)
                 return DateTime.MinValue;
 
-            object scalarString = DonwloadAndExecuteScalar(maxDayFile, cmd, false);
-            if (scalarString != DBNull.Value)
+            object scalar = DonwloadAndExecuteScalar(maxDayFile, cmd, false);
+            if (scalar != DBNull.Value)
             {
                 // The scalar arrives as a double in SQLite's date form and is converted back to a
                 // DateTime here.
-                return SQLiteConvert.ToDateTime(Convert.ToDouble(scalarString), DateTimeKind.Unspecified);
+                return SQLiteConvert.ToDateTime(Convert.ToDouble(scalar), DateTimeKind.Unspecified);
             }
             return DateTime.MinValue;
         }
@@ -279,10 +279,10 @@ namespace Mimerex.Monitoring.DetailedRecords
             if (maxDayFile == null)
                 return DateTime.MinValue;
 
-            object scalarString = DonwloadAndExecuteScalar(maxDayFile, cmd, false);
-            if (scalarString != DBNull.Value)
+            object scalar = DonwloadAndExecuteScalar(maxDayFile, cmd, false);
+            if (scalar != DBNull.Value)
             {
-                return SQLiteConvert.ToDateTime(Convert.ToDouble(scalarString), DateTimeKind.Unspecified);
+                return SQLiteConvert.ToDateTime(Convert.ToDouble(scalar), DateTimeKind.Unspecified);
             }
             return DateTime.MinValue;
         }
@@ -411,17 +411,15 @@ namespace Mimerex.Monitoring.DetailedRecords
                 .Select(aw => aw.Field<DateTime>("WindowLocalStart")).Min();
             var to = table.AsEnumerable().Where(aw => aw.RowState != DataRowState.Unchanged && aw.RowState != DataRowState.Deleted)
                 .Select(aw => aw.Field<DateTime>("WindowLocalEnd")).Max();
-            // The keys are grouped by PersonId but named computers, and the call below passes them
-            // in this same crossed order.
-            var computers =
-                (from aw in table.AsEnumerable()
-                 where aw.RowState != DataRowState.Unchanged && aw.RowState != DataRowState.Deleted
-                 group aw by aw.Field<int>("PersonId")).Select(personGroup => personGroup.Key).ToArray();
             var persons =
                 (from aw in table.AsEnumerable()
                  where aw.RowState != DataRowState.Unchanged && aw.RowState != DataRowState.Deleted
+                 group aw by aw.Field<int>("PersonId")).Select(personGroup => personGroup.Key).ToArray();
+            var computers =
+                (from aw in table.AsEnumerable()
+                 where aw.RowState != DataRowState.Unchanged && aw.RowState != DataRowState.Deleted
                  group aw by aw.Field<int>("ComputerId")).Select(computerGroup => computerGroup.Key).ToArray();
-            return UpdateMultiple(table, adapter, from, to, computers, persons);
+            return UpdateMultiple(table, adapter, from, to, persons, computers);
         }
 
         /// <summary>
@@ -481,7 +479,7 @@ namespace Mimerex.Monitoring.DetailedRecords
         {
             public bool Equals(DataRow x, DataRow y)
             {
-                if ((object)x == (object)y)
+                if (x == y)
                 {
                     return true;
                 }
@@ -507,12 +505,11 @@ namespace Mimerex.Monitoring.DetailedRecords
                 }
                 // The file id is left out of the hash. That keeps the hash consistent, because
                 // equal rows always share computer, person and start.
-                var hn = row["ComputerId"].GetHashCode();
-                var hw = row["PersonId"].GetHashCode();
-                var hh = StripMilisecondsFractions((DateTime)row["WindowLocalStart"]).GetHashCode();
+                var computerHash = row["ComputerId"].GetHashCode();
+                var personHash = row["PersonId"].GetHashCode();
+                var startHash = StripMilisecondsFractions((DateTime)row["WindowLocalStart"]).GetHashCode();
 
-                var hash = hn ^ hw ^ hh;
-                return hash;
+                return computerHash ^ personHash ^ startHash;
             }
 
         }

@@ -147,7 +147,7 @@ namespace Mimerex.Monitoring.DetailedRecords
         {
             public bool Equals(DataRow x, DataRow y)
             {
-                if ((object)x == (object)y)
+                if (x == y)
                 {
                     return true;
                 }
