@@ -492,10 +492,10 @@ namespace Mimerex.Monitoring
 
                             com.CommandTimeout = timeLength;
 
-                            DateTime start1 = DateTime.Now;
+                            DateTime updateStart = DateTime.Now;
                             Log.LogVerbose(String.Format("Update '{0} to be processed", upd.Substring(0, upd.Length > 30 ? 30 : upd.Length)));
                             com.ExecuteNonQuery();
-                            Log.LogVerbose(String.Format("Update '{0}' processed in {1}.", upd.Substring(0, upd.Length > 30 ? 30 : upd.Length), DateTime.Now - start1), Log.EventId.Timing);
+                            Log.LogVerbose(String.Format("Update '{0}' processed in {1}.", upd.Substring(0, upd.Length > 30 ? 30 : upd.Length), DateTime.Now - updateStart), Log.EventId.Timing);
                         }
                     }
 
@@ -587,9 +587,9 @@ namespace Mimerex.Monitoring
                                 {
                                     TimeSpan segment1 = awTo - monthback;
                                     TimeSpan segment2 = monthback - awFrom;
-                                    int use1 = monthNum - 1 < 0 ? 12 : monthNum - 1;
+                                    int prevMonthNum = monthNum - 1 < 0 ? 12 : monthNum - 1;
                                     AddHWTime(monthHours, segment1, monthNum);
-                                    AddHWTime(monthHours, segment2, use1);
+                                    AddHWTime(monthHours, segment2, prevMonthNum);
                                 }
                                 else
                                 {
@@ -633,7 +633,7 @@ namespace Mimerex.Monitoring
                 }
 
                 Log.LogVerbose("update FileID in all windows");
-                var start5 = DateTime.Now;
+                var allWindowsStart = DateTime.Now;
                 try
                 {
                     UpdateFileInAllAWs(con, trans);
@@ -646,7 +646,7 @@ namespace Mimerex.Monitoring
                     }
                     throw;
                 }
-                Log.LogVerbose(String.Format("update FileID in all windows took {0}", DateTime.Now - start5));
+                Log.LogVerbose(String.Format("update FileID in all windows took {0}", DateTime.Now - allWindowsStart));
 
                 //precalculate ---------------------------------------------------------------
 
@@ -937,18 +937,18 @@ namespace Mimerex.Monitoring
 
                             com.CommandTimeout = timeLength;
 
-                            DateTime start1 = DateTime.Now;
+                            DateTime updateStart = DateTime.Now;
                             Log.LogVerbose(String.Format("Update '{0} to be processed", upd.Substring(0, upd.Length > 30 ? 30 : upd.Length)));
                             com.ExecuteNonQuery();
-                            Log.LogVerbose(String.Format("Update '{0}' processed in {1}.", upd.Substring(0, upd.Length > 30 ? 30 : upd.Length), DateTime.Now - start1), Log.EventId.Timing);
+                            Log.LogVerbose(String.Format("Update '{0}' processed in {1}.", upd.Substring(0, upd.Length > 30 ? 30 : upd.Length), DateTime.Now - updateStart), Log.EventId.Timing);
                         }
                     }
 
                     Log.LogVerbose(String.Format("Recognizing processes."), Log.EventId.DataUpdated);
-                    var start2 = DateTime.Now;
+                    var linkStart = DateTime.Now;
                     Log.LogVerbose(String.Format("Linking applications to files."), Log.EventId.Timing);
                     SwLib.Instance.RelinkFromSpecificFile(fileId, con, trans);
-                    Log.LogVerbose(String.Format("Linking applications to files took {0}.", DateTime.Now - start2), Log.EventId.Timing);
+                    Log.LogVerbose(String.Format("Linking applications to files took {0}.", DateTime.Now - linkStart), Log.EventId.Timing);
 
                     if ((int)(dtEnd - DateTime.Now).TotalSeconds <= 0)
                     {
@@ -1022,9 +1022,8 @@ namespace Mimerex.Monitoring
         private void UpdateRecordsWithTZone(SqlConnection con)
         {
             //doplnit timezone offset - ActiveWindow
-            foreach (var item in _dataSet.ActiveWindow.Rows)
+            foreach (AgentDataProcess.ActiveWindowRow aw in _dataSet.ActiveWindow.Rows)
             {
-                var aw = (AgentDataProcess.ActiveWindowRow)item;
                 if (aw.UtcWindowStart == DateTime.MinValue)
                     aw.UtcWindowStart = ConvertToUtc(aw.PersonId, aw.WindowLocalStart, con);
             }
@@ -1050,16 +1049,16 @@ namespace Mimerex.Monitoring
 
                 foreach (DataRow row in dt.Rows)
                 {
-                    using (SqlCommand com2 = new SqlCommand(@"
+                    using (SqlCommand updateCom = new SqlCommand(@"
                         update 
                             #tUserLogin set SessionStartUtc=@UtcStart
                         where
                             dUserLoginSessionStart = @OriginalStart AND liUserLoginPersonId=@PersonId", con, _tran))
                     {
-                        com2.Parameters.Add("@UtcStart", SqlDbType.DateTime).Value = TimeZoneInfo.ConvertTimeToUtc((DateTime)row["dUserLoginSessionStart"],TimeZoneInfo.FindSystemTimeZoneById(row["TZone"].ToString()));
-                        com2.Parameters.Add("@OriginalStart", SqlDbType.DateTime).Value = ((DateTime)row["dUserLoginSessionStart"]);
-                        com2.Parameters.Add("@PersonId", SqlDbType.Int).Value = ((int)row["liUserLoginPersonId"]);
-                        com2.ExecuteNonQuery();
+                        updateCom.Parameters.Add("@UtcStart", SqlDbType.DateTime).Value = TimeZoneInfo.ConvertTimeToUtc((DateTime)row["dUserLoginSessionStart"],TimeZoneInfo.FindSystemTimeZoneById(row["TZone"].ToString()));
+                        updateCom.Parameters.Add("@OriginalStart", SqlDbType.DateTime).Value = ((DateTime)row["dUserLoginSessionStart"]);
+                        updateCom.Parameters.Add("@PersonId", SqlDbType.Int).Value = ((int)row["liUserLoginPersonId"]);
+                        updateCom.ExecuteNonQuery();
                     }
                 }
             }
@@ -1086,16 +1085,16 @@ namespace Mimerex.Monitoring
 
                 foreach (DataRow row in dt.Rows)
                 {
-                    using (SqlCommand com2 = new SqlCommand(@"
+                    using (SqlCommand updateCom = new SqlCommand(@"
                         update 
                             #PrintJob set SubmittedUtc=@UtcStart
                         where
                             Submitted = @OriginalStart AND PrintedByPersonId=@PersonId", con, _tran))
                     {
-                        com2.Parameters.Add("@UtcStart", SqlDbType.DateTime).Value = TimeZoneInfo.ConvertTimeToUtc((DateTime)row["Submitted"], TimeZoneInfo.FindSystemTimeZoneById(row["TZone"].ToString()));
-                        com2.Parameters.Add("@OriginalStart", SqlDbType.DateTime).Value = ((DateTime)row["Submitted"]);
-                        com2.Parameters.Add("@PersonId", SqlDbType.Int).Value = ((int)row["PrintedByPersonId"]);
-                        com2.ExecuteNonQuery();
+                        updateCom.Parameters.Add("@UtcStart", SqlDbType.DateTime).Value = TimeZoneInfo.ConvertTimeToUtc((DateTime)row["Submitted"], TimeZoneInfo.FindSystemTimeZoneById(row["TZone"].ToString()));
+                        updateCom.Parameters.Add("@OriginalStart", SqlDbType.DateTime).Value = ((DateTime)row["Submitted"]);
+                        updateCom.Parameters.Add("@PersonId", SqlDbType.Int).Value = ((int)row["PrintedByPersonId"]);
+                        updateCom.ExecuteNonQuery();
                     }
                 }
             }
@@ -1186,9 +1185,9 @@ namespace Mimerex.Monitoring
                                     {
                                         TimeSpan segment1 = dtTo - monthback;
                                         TimeSpan segment2 = monthback - dtFrom;
-                                        int use1 = monthNum - 1 < 0 ? 12 : monthNum - 1;
+                                        int prevMonthNum = monthNum - 1 < 0 ? 12 : monthNum - 1;
                                         AddHWTime(monthHours, segment1, monthNum);
-                                        AddHWTime(monthHours, segment2, use1);
+                                        AddHWTime(monthHours, segment2, prevMonthNum);
                                     }
                                     else
                                     {
@@ -1357,11 +1356,11 @@ namespace Mimerex.Monitoring
                             }
 
                        
-                            FileHash ih = new FileHash();
+                            FileHash fileHash = new FileHash();
                             {
-                                ih.Path = procAi.PathName;
-                                ih.Name = Path.GetFileNameWithoutExtension(procAi.PathName);
-                                ih.Ext = Path.GetExtension(procAi.PathName).Length > 2 ? Path.GetExtension(procAi.PathName).Substring(1) : Path.GetExtension(procAi.PathName);
+                                fileHash.Path = procAi.PathName;
+                                fileHash.Name = Path.GetFileNameWithoutExtension(procAi.PathName);
+                                fileHash.Ext = Path.GetExtension(procAi.PathName).Length > 2 ? Path.GetExtension(procAi.PathName).Substring(1) : Path.GetExtension(procAi.PathName);
 
                                 using (SqlCommand processCommand = new SqlCommand(
 @"INSERT INTO #tProcess( 
@@ -1396,7 +1395,7 @@ namespace Mimerex.Monitoring
 
                                 if (!procAi.VersionInfo.Empty)
                                 {
-                                    ih.vi = procAi.VersionInfo;
+                                    fileHash.vi = procAi.VersionInfo;
 
                                     using (SqlCommand versionInfoCommand = new SqlCommand(
                                         @"INSERT iNTO #tblFileVerInfo(
@@ -1447,7 +1446,7 @@ namespace Mimerex.Monitoring
                                     {
                                         foreach (var si in procAi.VersionInfo.StringInfo)
                                         {
-                                            ih.si.Add(si.LangCodepage.wLanguage,
+                                            fileHash.si.Add(si.LangCodepage.wLanguage,
                                                 new FileHash.FSI
                                                 {
                                                     Codepage = si.LangCodepage.wCodePage,
@@ -1521,11 +1520,11 @@ namespace Mimerex.Monitoring
                                 using (SqlCommand hashCommand = new SqlCommand(
 @"UPDATE #tblFile SET CsvSig = @csvSig, Hash = @hash WHERE intFileId = @id", con, _tran))
                                 {
-                                    string csvSig = ih.GetCsvSig();
+                                    string csvSig = fileHash.GetCsvSig();
 
                                     hashCommand.Parameters.Add("@id", SqlDbType.Int).Value = fileId;
                                     hashCommand.Parameters.Add("@csvSig", SqlDbType.NVarChar, 4000).Value = csvSig;
-                                    hashCommand.Parameters.Add("@hash", SqlDbType.VarBinary, 20).Value = ih.SHA1HashStringForUTF16String(csvSig);
+                                    hashCommand.Parameters.Add("@hash", SqlDbType.VarBinary, 20).Value = fileHash.SHA1HashStringForUTF16String(csvSig);
 
                                     hashCommand.ExecuteNonQuery();
                                 }
@@ -1652,9 +1651,9 @@ namespace Mimerex.Monitoring
                                     {
                                         TimeSpan segment1 = dtTo - monthback;
                                         TimeSpan segment2 = monthback - dtFrom;
-                                        int use1 = monthNum - 1 < 0 ? 12 : monthNum - 1;
+                                        int prevMonthNum = monthNum - 1 < 0 ? 12 : monthNum - 1;
                                         AddHWTime(monthHours, segment1, monthNum);
-                                        AddHWTime(monthHours, segment2, use1);
+                                        AddHWTime(monthHours, segment2, prevMonthNum);
                                     }
                                     else
                                     {
@@ -1744,8 +1743,7 @@ namespace Mimerex.Monitoring
                                     }
                                     else
                                     {
-                                        DateTime temp = print.Submitted.AddHours(-((Mimerex.Monitoring.Protocol.PrintJobWithTZone)print).TimeZoneOffset);
-                                        c.Parameters.Add("@SubmittedUtc", SqlDbType.DateTime).Value = temp;
+                                        c.Parameters.Add("@SubmittedUtc", SqlDbType.DateTime).Value = print.Submitted.AddHours(-((Mimerex.Monitoring.Protocol.PrintJobWithTZone)print).TimeZoneOffset);
                                     }
 
                                     c.ExecuteNonQuery();
@@ -2066,7 +2064,7 @@ namespace Mimerex.Monitoring
             foreach (var day in awbydays)
             {
                 ad.FillByComputerPersonDay(processes, day.ComputerId, day.PersonId, day.ProcessDay);
-                foreach (var dataRow in (IEnumerable<DataRow>)day.Rows)
+                foreach (var dataRow in day.Rows)
                 {
                     int fileid = processes.Where(procRow => procRow.Pid == dataRow.Field<int>("ProcessPID") && procRow.ProcessStart <= dataRow.Field<DateTime>("WindowLocalStart"))
                         .OrderByDescending(d => d.ProcessStart).Select(procPIDeq => procPIDeq.FileId).FirstOrDefault(); // iba prvy z triedeneho zoznamu, aby sme predisli file inej aplikacie k spravnym procesom
@@ -2140,15 +2138,15 @@ namespace Mimerex.Monitoring
             }
         }
 
-        private void AddHWTime(Dictionary<int, double> monthHours, TimeSpan diffTime1, int monthNumber)
+        private void AddHWTime(Dictionary<int, double> monthHours, TimeSpan diffTime, int monthNumber)
         {
             if (monthHours.ContainsKey(monthNumber))
             {
-                monthHours[monthNumber] = monthHours[monthNumber] + diffTime1.TotalHours;
+                monthHours[monthNumber] = monthHours[monthNumber] + diffTime.TotalHours;
             }
             else
             {
-                monthHours.Add(monthNumber, diffTime1.TotalHours);
+                monthHours.Add(monthNumber, diffTime.TotalHours);
             }
         }
 
@@ -2217,12 +2215,12 @@ namespace Mimerex.Monitoring
                                 {
                                     TimeSpan segment1 = GetWorkingTime(monthback, prodTo);
                                     TimeSpan segment2 = GetWorkingTime(prodFrom, monthback);
-                                    int use1 = monthNum - 1 < 0 ? 12 : monthNum - 1;
+                                    int prevMonthNum = monthNum - 1 < 0 ? 12 : monthNum - 1;
                                     UpdateProdTimes(prodTimes, prodId, segment1, monthNum, fileTime);
-                                    if (monthHours.ContainsKey(use1))
+                                    if (monthHours.ContainsKey(prevMonthNum))
                                     {
-                                        TimeSpan fileTime1 = TimeSpan.FromHours(monthHours[use1]);
-                                        UpdateProdTimes(prodTimes, prodId, segment2, use1, fileTime1);
+                                        TimeSpan prevFileTime = TimeSpan.FromHours(monthHours[prevMonthNum]);
+                                        UpdateProdTimes(prodTimes, prodId, segment2, prevMonthNum, prevFileTime);
                                     }
 
                                 }
@@ -2239,15 +2237,15 @@ namespace Mimerex.Monitoring
                 //ulozit values consolidated z poli do tUsage
                 foreach (var product in prodTimes)
                 {
-                    SqlCommand command1 = new SqlCommand(string.Format(@"
+                    SqlCommand usageCommand = new SqlCommand(string.Format(@"
                                     IF EXISTS (SELECT * FROM ProductUsage WHERE ComputerId=@compId AND ProductId=@prodId)
                                         UPDATE ProductUsage SET RuntimeHoursMonth{0} = ISNULL(RuntimeHoursMonth{0},0) + @Hours WHERE ComputerId=@compId AND ProductId=@prodId
                                     ELSE
                                         INSERT INTO ProductUsage (ComputerId, ProductId, RuntimeHoursMonth{0}) VALUES (@compId, @prodId, @Hours)", product.MonthNumber), con, transaction);
-                    command1.Parameters.Add("@Hours", SqlDbType.Float).Value = product.UsageTime.TotalHours;
-                    command1.Parameters.Add("@compId", SqlDbType.Int).Value = _computerId;
-                    command1.Parameters.Add("@prodId", SqlDbType.Int).Value = product.ProductId;
-                    command1.ExecuteNonQuery();
+                    usageCommand.Parameters.Add("@Hours", SqlDbType.Float).Value = product.UsageTime.TotalHours;
+                    usageCommand.Parameters.Add("@compId", SqlDbType.Int).Value = _computerId;
+                    usageCommand.Parameters.Add("@prodId", SqlDbType.Int).Value = product.ProductId;
+                    usageCommand.ExecuteNonQuery();
                 }
 
                 //ulozit values consolidated z poli do tUnassignedProcess
