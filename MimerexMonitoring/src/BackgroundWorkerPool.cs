@@ -100,7 +100,7 @@ namespace Mimerex.Monitoring
                     RunWorkers();
             }
 
-            OnCompleted(new PoolRunWorkerCompletedEventArgs((BackgroundWorker)sender, e));
+            OnCompleted(new PoolRunWorkerCompletedEventArgs(worker, e));
         }
 
         public event EventHandler<PoolProgressChangedEventArgs> ProgressChanged;

@@ -83,9 +83,7 @@ namespace Mimerex.Monitoring
             // result is always 20 bytes.
             byte[] dataBytes = System.Text.Encoding.Unicode.GetBytes(CsvSig);
             SHA1Managed hasher = new SHA1Managed();
-            byte[] hashedDataBytes = hasher.ComputeHash(dataBytes);
-
-            return hashedDataBytes;
+            return hasher.ComputeHash(dataBytes);
         }
 
 
@@ -95,12 +93,11 @@ namespace Mimerex.Monitoring
             // Null and empty both yield a bare ";". Other values are wrapped in quotes.
             if (s == null)
                 return ";";
-            string S =s;
-            if (S.Length < 1)
-                return S + ";";
-            S = S.Replace("\"", "\"\"");
-            S = "\"" + S + "\"";
-            return S + ";";
+            if (s.Length < 1)
+                return s + ";";
+            s = s.Replace("\"", "\"\"");
+            s = "\"" + s + "\"";
+            return s + ";";
         }
     }
 }

@@ -1111,9 +1111,9 @@ namespace Mimerex.Monitoring
                     // The product is recorded before the duplicate check. A repeated file writes
                     // the same value again.
                     if (p["ProductId"] != DBNull.Value)
-                        _originalProducts[(long)fileId] = (int)p["ProductId"];
+                        _originalProducts[fileId] = (int)p["ProductId"];
                     else
-                        _originalProducts[(long)fileId] = null;
+                        _originalProducts[fileId] = null;
                 }
 
                 // Joined rows can repeat a file, so a file that already has a result is skipped

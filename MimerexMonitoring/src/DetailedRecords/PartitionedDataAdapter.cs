@@ -514,7 +514,7 @@ namespace Mimerex.Monitoring.DetailedRecords
         /// </summary>
         static internal DateTime StripMiliseconds(DateTime d)
         {
-            return new DateTime((d.Ticks - d.Ticks % (10000 * 1000)), d.Kind);
+            return new DateTime(d.Ticks - d.Ticks % TimeSpan.TicksPerSecond, d.Kind);
         }
 
         internal static double ConvertToJulian(DateTime Date)

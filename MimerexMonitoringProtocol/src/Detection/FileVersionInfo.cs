@@ -122,14 +122,14 @@ namespace Mimerex.Monitoring.Protocol.Detection
 
         static public UInt16 ReadWord(byte[] buffer, ref int offset)
         {
-            UInt16 ret = System.BitConverter.ToUInt16(buffer, offset); ;
+            UInt16 ret = System.BitConverter.ToUInt16(buffer, offset);
             offset += 2;
             return ret;
         }
 
         static public UInt32 ReadDWord(byte[] buffer, ref int offset)
         {
-            UInt32 ret = System.BitConverter.ToUInt32(buffer, offset); ;
+            UInt32 ret = System.BitConverter.ToUInt32(buffer, offset);
             offset += 4;
             return ret;
         }
@@ -186,7 +186,7 @@ namespace Mimerex.Monitoring.Protocol.Detection
 
         public override void Save(Stream stream)
         {
-            SaveInt32(stream, Empty ? (int)1 : (int)0);
+            SaveInt32(stream, Empty ? 1 : 0);
             if (!Empty)
             {
                 SaveUInt32(stream, FileVersionMS);
