@@ -17,7 +17,7 @@ namespace MonitoringTests
     [CollectionDefinition("Agent")]
     public class AgentCollection { }
 
-    /// <summary>Job 5: collecting a computer's data from the agent stand-in.</summary>
+    /// <summary>Collecting a computer's data from the agent stand-in.</summary>
     [Collection("Agent")]
     public class CollectTests : IClassFixture<StandIn>, IDisposable
     {
@@ -179,7 +179,7 @@ namespace MonitoringTests
         }
     }
 
-    /// <summary>Job 6: BackgroundWorkerPool.</summary>
+    /// <summary>BackgroundWorkerPool.</summary>
     public class PoolTests
     {
         [Fact]

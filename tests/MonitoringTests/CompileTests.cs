@@ -10,7 +10,7 @@ using Xunit;
 
 namespace MonitoringTests
 {
-    /// <summary>Jobs 7 and 8: EventReader compiles agent data files made with the protocol classes.</summary>
+    /// <summary>EventReader compiles agent data files made with the protocol classes.</summary>
     [Collection("DayFiles")]
     public class CompileTests : IClassFixture<StandIn>, IDisposable
     {
